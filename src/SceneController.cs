@@ -110,6 +110,19 @@ public class SceneController : MonoBehaviour
         float perOpLoadTimeout = 1f;
         float activationTimeout = 0.5f;
 
+        for (int i = 0; i < newScenes.Length; i++)
+        {
+            string sceneName = newScenes[i];
+            // Skips the persistent scene so it is never loaded twice.
+            if (!string.IsNullOrEmpty(persistentScene) && sceneName == persistentScene) continue;
+
+            AsyncOperation op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Additive);
+            if (op == null) { Debug.LogWarning($"[SceneController] Failed to start load for '{sceneName}'."); continue; }
+            op.allowSceneActivation = false;
+            ops.Add(op);
+            opSceneNames.Add(sceneName);
+        }
+
         if (!string.IsNullOrEmpty(persistentScene))
         {
             Scene loaded = SceneManager.GetSceneByName(persistentScene);
@@ -125,19 +138,6 @@ public class SceneController : MonoBehaviour
                 }
                 else { Debug.LogWarning($"[SceneController] Failed to start persistent load for '{persistentScene}'."); }
             }
-        }
-
-        for (int i = 0; i < newScenes.Length; i++)
-        {
-            string sceneName = newScenes[i];
-            // Skips the persistent scene so it is never loaded twice.
-            if (!string.IsNullOrEmpty(persistentScene) && sceneName == persistentScene) continue;
-
-            AsyncOperation op = SceneManager.LoadSceneAsync(sceneName, LoadSceneMode.Additive);
-            if (op == null) { Debug.LogWarning($"[SceneController] Failed to start load for '{sceneName}'."); continue; }
-            op.allowSceneActivation = false;
-            ops.Add(op);
-            opSceneNames.Add(sceneName);
         }
 
         if (hasPersistent && persistentOp != null)

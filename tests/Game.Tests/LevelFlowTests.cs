@@ -140,8 +140,8 @@ public class LevelFlowTests : TestBase
         Assert.Equal(-5f, player.transform.position.x, 1);
     }
 
-    [Fact]
-    public void LevelScenesLoadAdditivelyBesideThePersistentScene()
+    [Theory, InlineData(true), InlineData(false)]
+    public void LevelScenesLoadAdditivelyBesideThePersistentScene(bool persistentLoaded)
     {
         SceneController loader = null;
         Engine.RegisterScene("Persistent", () => player = Scenes.Player(Vector3.zero));
@@ -152,10 +152,10 @@ public class LevelFlowTests : TestBase
             loader = new GameObject("Loader").AddComponent<SceneController>();
             (loader.persistentScene, loader.newScenes) = ("Persistent", new[] { "Room2", "Persistent" });
         }, "Room1");
-        SceneManager.LoadSceneAsync("Persistent", LoadSceneMode.Additive);
+        if (persistentLoaded) SceneManager.LoadSceneAsync("Persistent", LoadSceneMode.Additive);
         Engine.Step(30);
         loader.LoadScenesAdditive();
-        Assert.False(player.rb.simulated);
+        Assert.False(persistentLoaded && player.rb.simulated);
         Engine.Step(60);
         Assert.Equal("Persistent,Room2", string.Join(",", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name).OrderBy(n => n)));
         Assert.Equal("Room2", SceneManager.GetActiveScene().name);
