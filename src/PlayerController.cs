@@ -50,6 +50,7 @@ public class PlayerController : MonoBehaviour
     public float iFrameTime = 1f;
     public float iFrameTimeCount;
     public Vector2 knockback = new Vector2(10f, 10f);
+    private bool deathPending;
 
     private void Awake()
     {
@@ -83,13 +84,15 @@ public class PlayerController : MonoBehaviour
 
     private void LateUpdate()
     {
-        // Checked after every Update so a hit undone there (card mantle) does not kill. Callers
-        // take a missing player as death; the tally's money penalty and scoreboard count it.
-        if (healthPoints <= 0)
+        // Zero health kills only if it still holds in the next frame's LateUpdate, so a hit undone
+        // in any Update before then (card mantle) does not kill. Callers take a missing player as
+        // death; the tally's money penalty and scoreboard count it.
+        if (healthPoints <= 0 && deathPending)
         {
             TallyController.deathValue++;
             Destroy(gameObject);
         }
+        deathPending = healthPoints <= 0;
     }
 
     private void OnDestroy()

@@ -247,8 +247,11 @@ public partial class EndlessTests
             Engine.Step(1);
             Assert.True(Vector3.Distance(mantle.transform.position, player.transform.position) <= 5f);
         }
-        player.TakeDamage(1, false, false);
-        Engine.Step(1);
+        // The hit comes from an enemy made after the mantle, so it lands after the mantle's Update.
+        var foe = Scenes.Object("Foe", player.transform.position).AddComponent<EnemyController>();
+        (foe.sprite, foe.collider, foe.contactDamage, foe.healthPoints) = (foe.gameObject.AddComponent<SpriteRenderer>(), foe.gameObject.AddComponent<BoxCollider2D>(), 1, 1f);
+        Engine.Step(2);
+        foe.canHurtPlayer = false;
         Assert.True(player != null);
         Assert.Equal(1, player.healthPoints);
         Assert.False(mantle.GetComponent<SpriteRenderer>().enabled);
@@ -256,7 +259,7 @@ public partial class EndlessTests
         Engine.Step(80);
         Assert.True(mantle == null);
         player.TakeDamage(1, false, false);
-        Engine.Step(1);
+        Engine.Step(2);
         Assert.True(player == null);
     }
 

@@ -506,7 +506,7 @@ public class LevelObjectTests : TestBase
         Assert.True(lowOrder == -4 && highOrder == 15);
         Assert.True(TallyController.foundTotem);
         player.TakeDamage(4, false, false);
-        Engine.Step(2);
+        Engine.Step(3);
         Assert.False(TallyController.foundTotem);
         Assert.True(totem.floatEffect.enabled && totem.transform.localScale == Vector3.one);
     }

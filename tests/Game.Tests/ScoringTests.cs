@@ -35,7 +35,7 @@ public class ScoringTests : TestBase
         Engine.Step(2);
         Assert.Equal(20, TallyController.GetMoney());
         player.TakeDamage(4, false, false);
-        Engine.Step(2);
+        Engine.Step(3);
         Assert.True(TallyController.deathValue == 1 && TallyController.GetMoney() == 18);
         (TallyController.foundTotem, TallyController.deathValue) = (true, 5);
         tally.PauseTimer();

@@ -479,7 +479,7 @@ public class StartAndPlayerTests : TestBase
     {
         PlayerController player = Arena();
         player.TakeDamage(4, false, false);
-        Engine.Step(1);
+        Engine.Step(2);
         Assert.True(player == null);
         Assert.Equal(1, TallyController.deathValue);
         TallyController.killValue = 10;
