@@ -143,6 +143,7 @@ public class PlayerController : MonoBehaviour
         if (groundCheck)
         {
             Jump();
+            currentState = state.jump;
         }
         else if (airJumpsLeft > 0)
         {

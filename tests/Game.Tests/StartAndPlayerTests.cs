@@ -408,6 +408,7 @@ public class StartAndPlayerTests : TestBase
     public void PlayerDoubleJumpsOncePlusItsExtraJumps()
     {
         PlayerController player = Arena();
+        float y = player.transform.position.y;
         Hold("<Keyboard>/space", 1);
         Engine.Step(4);
         Hold("<Keyboard>/space", 1);
@@ -428,6 +429,11 @@ public class StartAndPlayerTests : TestBase
         Engine.Step(4);
         Hold("<Keyboard>/space", 1);
         Assert.True(player.rb.linearVelocity.y > 15f);
+        // A press buffered just before landing jumps again from the ground as a plain jump.
+        while (player.rb.linearVelocity.y > 0f || player.transform.position.y > y + 1f) Engine.Step(1);
+        Hold("<Keyboard>/space", 1, 4);
+        Assert.True(player.rb.linearVelocity.y > 0f);
+        Assert.Equal(PlayerController.state.jump, player.currentState);
     }
 
     [Fact]
