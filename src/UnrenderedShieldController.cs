@@ -47,7 +47,7 @@ public class UnrenderedShieldController : EnemyController
     {
         if (unrendered != null)
         {
-            unrendered.immuneToDamage = true;
+            if (!deathCheck) unrendered.immuneToDamage = true;
 
             // Rotate around the Unrendered sprite in an ellipse shape above the sprite
             float time = Time.time * 2f + phaseOffset;

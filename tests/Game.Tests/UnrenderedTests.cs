@@ -131,16 +131,20 @@ public partial class LateBossTests
         boss.idleCooldown = 99f;
         Engine.Step(1);
         UnrenderedShieldController shield = Spawn<UnrenderedShieldController>(boss.shield, Vector3.zero);
+        UnrenderedShieldController other = Spawn<UnrenderedShieldController>(boss.shield, Vector3.zero);
         Seconds(0.5f);
         Assert.True(boss.immuneToDamage && boss.bubble.activeSelf);
         Assert.Equal(8f, Vector3.Distance(shield.transform.position, boss.transform.position + V(3f, 9f)), 3);
         boss.TakeDamage(10f);
+        other.TakeDamage(2f);
+        Seconds(0.2f);
+        Assert.True(boss.immuneToDamage);
         shield.TakeDamage(2f);
         Seconds(0.2f);
-        Assert.True(Playing(shield.anim, "unrenderedShieldDie"));
+        Assert.True(Playing(shield.anim, "unrenderedShieldDie") && !boss.immuneToDamage);
         Seconds(0.5f);
         Assert.True(shield == null && !boss.immuneToDamage && !boss.bubble.activeSelf);
-        Assert.Single(Spawned("shieldFlash"));
+        Assert.Equal(2, Spawned("shieldFlash").Count);
         boss.TakeDamage(10f);
         Assert.Equal(40f, boss.healthPoints);
         GameObject prefab = Engine.Prefab("vine", g =>
