@@ -68,6 +68,7 @@ public class EndlessWaveController : MonoBehaviour
 
     private List<GameObject> spawnedItems = new List<GameObject>();
     private List<GameObject> chosenItemsForWave = new List<GameObject>();
+    private Coroutine itemSpawnRoutine;
 
     [Header("Death")]
     private bool playerDeadTriggered = false;
@@ -228,7 +229,7 @@ void Init()
 
     if (TryActivateItemWave())
     {
-        StartCoroutine(ItemWaveSpawnRoutine());
+        itemSpawnRoutine = StartCoroutine(ItemWaveSpawnRoutine());
     }
     else
     {
@@ -534,8 +535,9 @@ List<GameObject> GenerateRandomItemSelection(List<GameObject> eligibleBlessings,
 
         chosenItemsForWave = GenerateRandomItemSelection(eligibleBlessings, eligibleCurses);
         // The respawn coroutine clears and refills spawnedItems, so the destroyed displays are not
-        // tracked twice.
-        StartCoroutine(ItemWaveSpawnRoutine()); // respawn with new items
+        // tracked twice; a spawn still running is stopped so its end does not clear the new items.
+        if (itemSpawnRoutine != null) StopCoroutine(itemSpawnRoutine);
+        itemSpawnRoutine = StartCoroutine(ItemWaveSpawnRoutine()); // respawn with new items
         return true;
     }
     #endregion

@@ -259,16 +259,21 @@ public partial class EndlessTests : TestBase
     [Fact]
     public void RerollOnlyBeforeAPickAndUpToMaxRerolls()
     {
-        Arena(e => e.currentWave = 4);
+        Arena(e => (e.currentWave, e.maxRerolls) = (4, 2));
         ClearLayout();
+        // A reroll while the items still appear replaces the whole set.
+        Until(() => Items().Length == 2);
+        Assert.True(endless.TryRerollItems());
         Engine.Step(150);
         EndlessItemController[] first = Items();
+        Assert.Equal(4, first.Select(i => i.name).Distinct().Count());
+        NoErrors();
         Assert.True(endless.TryRerollItems());
         Engine.Step(60);
         Assert.All(first, i => Assert.True(i == null));
         Assert.Equal(4, Items().Length);
         Assert.False(endless.TryRerollItems());
-        endless.maxRerolls = 2;
+        endless.maxRerolls = 3;
         Assert.True(endless.PickItem(Items().First(i => i.isBlessing)));
         Assert.False(endless.TryRerollItems());
     }
