@@ -105,6 +105,9 @@ public class WatcherController : MonoBehaviour
                 sprite.enabled = true;
                 textIndicator.SetActive(true);
                 watcherVisible = true;
+                // Reset on appearing so that a grab counts only for the current appearance (the old
+                // weapon lives to the end of the frame the watcher hides in, and may grab once more).
+                isHeld = false;
                 appearCooldownCount = Mathf.Max(0.5f, appearCooldown + Random.Range(-2f, 2f));
 
                 // This requires an object named "PersistentWeapons"; the weapon's lifetime matches
@@ -128,8 +131,6 @@ public class WatcherController : MonoBehaviour
                 }
                 watcherVisible = false;
                 watcherCooldownCount = watcherCooldown;
-                // Reset after the check so that a grab counts only for the current appearance.
-                isHeld = false;
             }
         }
     }

@@ -131,9 +131,11 @@ public class EnemyHauntTests : TestBase
         player.maxHealthPoints = player.healthPoints = 4;
         Until(() => w.sprite.enabled, 360);
         InputHost.Press("<Keyboard>/e");
-        Engine.Step(2);
+        // At 4 frames a second the held weapon still lives in the frame the watcher hides.
+        Engine.Step(1, 0.25f);
         Assert.True(held.GetChild(1).gameObject.activeSelf);
-        Until(() => !w.sprite.enabled, 130);
+        Engine.Step(7, 0.25f);
+        Assert.False(w.sprite.enabled);
         Assert.Equal(4, player.healthPoints);
         Until(() => w.sprite.enabled, 360);
         Until(() => !w.sprite.enabled, 130);
