@@ -305,7 +305,8 @@ public class HookController : MonoBehaviour
         float dist = toPlayer.magnitude;
         float stopDist = enemyPullStopDistance;
 
-        if (dist < stopDist)
+        // The slowing pull only approaches the ring, so it ends within a small margin of it.
+        if (dist < stopDist + 0.05f)
         {
             // The enemy is put exactly stopDist from the player on its approach side, so it ends
             // next to the player and not on top of it.

@@ -404,7 +404,7 @@ public class WeaponTests : TestBase
         Engine.Step(100);
         Near(1.2f, near.transform.position.x - player.transform.position.x);
         Assert.Equal(10f, far.healthPoints);
-        Engine.Step(250);
+        Engine.Step(60);
         Assert.True(hook == null);
         NoErrors();
     }
