@@ -10,11 +10,10 @@ public class RemoveWeaponTriggerController : MonoBehaviour
         if (collision.tag == "Player")
         {
 
-            GameObject[] gunList = GameObject.FindGameObjectsWithTag("Guns");
-
-            foreach (GameObject gun in gunList)
+            // Inactive guns (held but switched away) go too; FindGameObjectsWithTag sees active ones only.
+            foreach (Transform gun in FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
-                Destroy(gun);
+                if (gun.CompareTag("Guns")) Destroy(gun.gameObject);
             }
         }
     }

@@ -406,6 +406,7 @@ public class SpecialTests : TestBase
         });
         Engine.Step(2);
         Assert.True(a != null && b != null);
+        b.SetActive(false);
         InputHost.Press("<Keyboard>/d");
         Engine.Step(30);
         Assert.True(a == null && b == null);
