@@ -135,7 +135,7 @@ public class ShieldController : MonoBehaviour {
         if (player != null) {
             Vector3 playerPos = player.transform.position;
             Vector2 startPos = new Vector2(playerPos.x + offsetX, playerPos.y + offsetY);
-            transform.position = startPos;
+            transform.position = playerPos;
         }
     }
     

@@ -139,9 +139,10 @@ public class SpecialTests : TestBase
         Engine.Step(2);
         ShieldController shield = Spawn<ShieldController>(prefab, Vector3.zero);
         Engine.Step(1);
-        Near(2f, shield.transform.position.x, 0.75f);
+        // It starts on the player and eases toward offsetX in front (a 0.7 shake on top).
+        Assert.InRange(shield.transform.position.x, -0.4f, 1.1f);
         Assert.True(shield.parry.sound.isPlaying && !shield.dash.sound.isPlaying);
-        enemy.transform.position = new Vector3(2.5f, 0f);
+        enemy.transform.position = new Vector3(1.5f, 0f);
         Engine.Step(2);
         Assert.Equal(7f, enemy.healthPoints);
         Assert.InRange(player.iFrameTimeCount, 1.9f, 2f);
@@ -150,6 +151,10 @@ public class SpecialTests : TestBase
         Assert.Equal(2.5f, shield.transform.localScale.y);
         Engine.Step(90);
         Assert.True(shield == null);
+        player.isFacingRight = false;
+        shield = Spawn<ShieldController>(prefab, Vector3.zero);
+        Engine.Step(1);
+        Assert.InRange(shield.transform.position.x, -1.1f, 0.4f);
         NoErrors();
     }
 
