@@ -31,7 +31,6 @@ namespace UnityEngine
             if (!isActiveAndEnabled) return;
             isPlaying = true;
             paused = false;
-            time = 0f;
         }
         public void Stop() { isPlaying = paused = false; time = 0f; }
         public void Pause() { paused |= isPlaying; isPlaying = false; }

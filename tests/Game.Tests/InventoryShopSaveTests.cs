@@ -409,6 +409,8 @@ public class InventoryShopSaveTests : TestBase
         Level(shopX: 0f);
         AddMoney(300);
         Engine.Step(3);
+        Music.Play();
+        Music.time = 12.5f;
         Hold("<Keyboard>/w");
         Assert.True(shop.childCanvas.activeSelf);
         Assert.Same(shop.firstSelected, Selected);
@@ -427,6 +429,7 @@ public class InventoryShopSaveTests : TestBase
         Assert.False(shop.childCanvas.activeSelf);
         Assert.True(OtherMapsOn && Input.InventoryMap.enabled);
         Assert.Same(levelTheme, theme.clip);
+        Assert.True(theme.isPlaying && theme.time == 12.5f);
     }
 
     [Fact]
