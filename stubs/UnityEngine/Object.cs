@@ -59,7 +59,14 @@ namespace UnityEngine
                     if (type.IsInstanceOfType(c) && !c.isDestroyed) yield return c;
             }
         }
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode mode) => FindAll(type, inactive == FindObjectsInactive.Include).ToArray();
+        // An array of the asked type, as Unity's, so callers may cast it (as Component[]).
+        public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode mode)
+        {
+            Object[] found = FindAll(type, inactive == FindObjectsInactive.Include).ToArray();
+            Object[] typed = (Object[])Array.CreateInstance(type, found.Length);
+            found.CopyTo(typed, 0);
+            return typed;
+        }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindAll(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object => FindAll(typeof(T), inactive == FindObjectsInactive.Include).Cast<T>().ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => (T)FindAll(typeof(T), false).FirstOrDefault();

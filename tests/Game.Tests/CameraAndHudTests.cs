@@ -124,7 +124,7 @@ public class CameraAndHudTests : TestBase
         PlayableDirector director = null;
         CameraTimelineController timeline = null;
         PlayableAsset brainKey = ScriptableObject.CreateInstance<PlayableAsset>(), camKey = ScriptableObject.CreateInstance<PlayableAsset>(),
-            lightKey = ScriptableObject.CreateInstance<PlayableAsset>();
+            lightKey = ScriptableObject.CreateInstance<PlayableAsset>(), shotKey = ScriptableObject.CreateInstance<PlayableAsset>();
         Scene(() =>
         {
             cam = Scenes.Camera(Vector3.zero);
@@ -136,12 +136,14 @@ public class CameraAndHudTests : TestBase
                 new PlayableBinding { streamName = "Lights", sourceObject = lightKey, outputTargetType = typeof(UnityEngine.Rendering.Universal.Light2D) },
                 new PlayableBinding { streamName = "Cinemachine Track", sourceObject = brainKey, outputTargetType = typeof(CinemachineBrain) },
                 new PlayableBinding { streamName = "Main Camera", sourceObject = camKey, outputTargetType = typeof(Camera) },
+                new PlayableBinding { streamName = "Shot Camera", sourceObject = shotKey, outputTargetType = typeof(Camera) },
             };
             timeline = cut.AddComponent<CameraTimelineController>();
         });
         Assert.False(director.playOnAwake);
         Assert.Same(cam.GetComponent<CinemachineBrain>(), director.GetGenericBinding(brainKey));
         Assert.Same(cam, director.GetGenericBinding(camKey));
+        Assert.Same(cam, director.GetGenericBinding(shotKey));
         Assert.Null(director.GetGenericBinding(lightKey));
         Assert.False(timeline.enabled);
     }
