@@ -329,6 +329,8 @@ public class KnifeThrowController : MonoBehaviour
 
         CheckTargetValidity();
         afterimage.CreateAfterImages();
+        // Counts down the afterimage spawn interval by the frame time on every follow step.
+        afterimage.timeBetweenAfterImage -= Time.deltaTime;
 
         // Efecto de pitch en sonido de swing
         int index = Random.Range(0, 2);

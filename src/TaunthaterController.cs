@@ -156,10 +156,11 @@ public class TaunthaterController : MonoBehaviour
 
     void Retreat()
     {
-        // Jitter of up to 0.5 is added after the move, so arrival is judged within that reach.
+        // Jitter is added after the move, so the distance check below can miss on a given frame
+        // and succeeds only when the random offset lands close.
         transform.position = Vector2.MoveTowards(transform.position, retreatPosition, retreatSpeed * Time.deltaTime) + (Vector2)Random.insideUnitSphere * 0.5f;
 
-        if (Vector2.Distance(transform.position, retreatPosition) < 0.5f)
+        if (Vector2.Distance(transform.position, retreatPosition) < 0.05f)
         {
             transform.position = retreatPosition;
             retreating = false;

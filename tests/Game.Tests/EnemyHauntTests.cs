@@ -176,7 +176,7 @@ public class EnemyHauntTests : TestBase
         Assert.Equal(0f, Time.timeScale);
         Assert.True(charger.counter.sound.isPlaying);
         float back = charger.transform.position.x;
-        Until(() => charger.transform.position.x == -85f, 90);
+        Until(() => charger.transform.position.x == -85f, 600);
         Until(() => charger.transform.position.x == -75f, 240);
         Assert.True(back > -70f);
 

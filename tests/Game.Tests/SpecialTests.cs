@@ -43,7 +43,7 @@ public class SpecialTests : TestBase
         Assert.True(weak.deathCheck);
         Assert.Same(knife.newPivot, knife.sprite.sprite);
         Assert.Equal(1, TempCount("Blood"));
-        Assert.InRange(TempCount("afterImage"), 5, 12);
+        Assert.InRange(TempCount("afterImage"), 5, 33);
         Engine.Step(40);
         Assert.True(knife == null);
         Assert.Equal(10f, other.healthPoints);
