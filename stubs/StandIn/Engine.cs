@@ -420,9 +420,10 @@ namespace StandIn
         }
         static void Unload(SceneData s)
         {
+            // As in Unity, the scene is no longer loaded while its objects get OnDestroy.
+            s.loaded = false;
             foreach (GameObject go in objects.Where(g => g.sceneData == s && !g.isDestroyed && g.transform.parent == null).ToList())
                 DestroyNow(go);
-            s.loaded = false;
             scenes.Remove(s);
             if (activeScene == s) activeScene = scenes.FirstOrDefault();
             SceneManager.RaiseUnloaded(s);
