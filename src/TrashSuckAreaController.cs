@@ -54,13 +54,13 @@ public class TrashSuckAreaController : MonoBehaviour
             {
                 if (torsoScale.x < 0)
                 {
-                    // Impulse times fixedDeltaTime added every rendered frame: 20 * 0.02 = 0.4 per
-                    // frame, so the pull gets stronger at higher frame rates.
-                    player.rb.AddForce(Vector2.left * 20 * Time.fixedDeltaTime, ForceMode2D.Impulse);
+                    // Impulse times deltaTime added every rendered frame: 20 per second at any frame
+                    // rate.
+                    player.rb.AddForce(Vector2.left * 20 * Time.deltaTime, ForceMode2D.Impulse);
                 }
                 else if (torsoScale.x > 0)
                 {
-                    player.rb.AddForce(Vector2.right * 20 * Time.fixedDeltaTime, ForceMode2D.Impulse);
+                    player.rb.AddForce(Vector2.right * 20 * Time.deltaTime, ForceMode2D.Impulse);
                 }
             }
         }

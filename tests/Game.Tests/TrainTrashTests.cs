@@ -282,8 +282,10 @@ public partial class LateBossTests
         NoErrors();
     }
 
-    [Fact]
-    public void TrashSuckerTogglesAPullTowardTheTorsoWhichLungesAtThePlayer()
+    [Theory]
+    [InlineData(60)]
+    [InlineData(120)]
+    public void TrashSuckerTogglesAPullTowardTheTorsoWhichLungesAtThePlayer(int fps)
     {
         PlayerController player = null;
         TrashSuckerController sucker = null;
@@ -300,14 +302,14 @@ public partial class LateBossTests
         });
         var lunges = new List<Vector2>();
         var suction = new List<bool>();
-        for (int i = 0; i < 60 * 4; i++)
+        for (int i = 0; i < fps * 4; i++)
         {
             var before = torso.currentState;
-            Engine.Step(1);
+            Engine.Step(1, 1f / fps);
             bool on = sucker.transform.Find("SuckArea").gameObject.activeSelf;
-            if (i % 30 == 15) suction.Add(on && sucker.transform.Find("Wind").gameObject.activeSelf && sucker.sucker.sound.isPlaying);
+            if (i % (fps / 2) == fps / 4) suction.Add(on && sucker.transform.Find("Wind").gameObject.activeSelf && sucker.sucker.sound.isPlaying);
             if (before == TrashTorsoController.state.idle && torso.currentState == TrashTorsoController.state.lunge) lunges.Add(torso.rb.linearVelocity);
-            if (i == 119) Assert.True(player.transform.position.x > 1f);
+            if (i == fps * 2 - 1) Assert.InRange(player.transform.position.x, 1f, 2f);
         }
         Assert.Equal(new[] { false, false, true, true, false, false, true, true }, suction);
         Assert.InRange(lunges.Count(v => v == new Vector2(-5f, 15f)), 3, 5);
