@@ -45,7 +45,8 @@ public class ShreakController : MonoBehaviour
 
     void OnDestroy()
     {
-        // Runs on every destroy, including the timeout, so it always explodes.
+        if (!gameObject.scene.isLoaded) return;
+        // Runs on every destroy but a scene unload, including the timeout, so it always explodes.
         Instantiate(explosion, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
     }
 }

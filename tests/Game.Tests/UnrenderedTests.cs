@@ -260,6 +260,12 @@ public partial class LateBossTests
         Assert.True(Spawned("hitParticle").Count == 1 && Spawned("explosion").Count == 0);
         Seconds(2f);
         Assert.True(shreak == null && Spawned("explosion").Count == 1);
+        Spawn<ShreakController>(shreakPrefab, V(20f, 20f));
+        Engine.RegisterScene("Next", () => { });
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Next");
+        Engine.Step(3);
+        Assert.Empty(Spawned("explosion"));
+        NoErrors();
     }
 
     static readonly string[] DigitCodes = { "MQ==", "Mg==", "Mw==", "NA==", "NQ==", "Ng==", "Nw==", "OA==", "OQ==" };
