@@ -45,10 +45,11 @@ public class SeedController : MonoBehaviour
 
     void OnDestroy()
     {
+        if (!gameObject.scene.isLoaded) return;
         // The cactus spawns 35 units below the seed, so it rises into view from under the ground.
         Vector3 spawnPos = transform.position + (Vector3.down * 35);
-        // Runs on any destroy, including the 8-second timeout, so every seed leaves a cactus and a
-        // hit effect.
+        // Runs on any destroy but a scene unload, including the 8-second timeout, so every seed
+        // leaves a cactus and a hit effect.
         Instantiate(cactus, spawnPos, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
         Instantiate(hitParticle, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
     }

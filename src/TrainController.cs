@@ -305,6 +305,7 @@ public class TrainController : BossController
 
     void OnDestroy()
     {
+        if (!gameObject.scene.isLoaded) return;
         if (secretDrop)
         {
             secretWeapon.SetActive(true);

@@ -681,6 +681,7 @@ public class UnrenderedController : BossController
     {
         // Restores the scene light even if the boss is removed partway through a split or death.
         globalLight.color = originalGlobalColor;
+        if (!gameObject.scene.isLoaded) return;
         Instantiate(creepyEye, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
     }
 }

@@ -85,11 +85,12 @@ public class UnrenderedShieldController : EnemyController
     }
 
     /// <summary>
-    /// Clears immunity here as well, so destroying the shield by any path leaves the Unrendered
-    /// enemy damageable.
+    /// Clears immunity here as well, so destroying the shield by any path but a scene unload leaves
+    /// the Unrendered enemy damageable.
     /// </summary>
     private void OnDestroy()
     {
+        if (!gameObject.scene.isLoaded) return;
         if (unrendered != null)
         {
             unrendered.immuneToDamage = false;
