@@ -81,8 +81,8 @@ public class TrashSuckerController : TrashBossSegmentController
         }
         else if(deathCheck)
         {
-            // On death, both effects are forced off whatever phase the timer is in.
-            sucker.sound.enabled = true;
+            // On death, the sound and both effects are forced off whatever phase the timer is in.
+            sucker.sound.enabled = false;
             suckArea.SetActive(false);
             windEffect.SetActive(false);
         }
