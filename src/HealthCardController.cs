@@ -47,9 +47,9 @@ public class HealthCardController : MonoBehaviour
         for (int i = 0; i < transform.childCount; i++)
         {
             RectTransform card = transform.GetChild(i) as RectTransform;
-            // Only the first maxHealthPoints children animate; the rest are parked far below, ten
+            // Only the first healthPoints children animate; the rest are parked far below, ten
             // slide distances down, out of view.
-            if (i < desiredHealth)
+            if (i < currentActiveCards)
             {
                 StartCardAnimations(i);
             }

@@ -30,9 +30,11 @@ public class CameraAndHudTests : TestBase
         {
             Scenes.Ground(new Vector3(0f, -1f, 0f), new Vector2(4f, 1f));
             player = Scenes.Player(Vector3.zero);
+            player.maxHealthPoints = 5;
             hud = Scenes.HealthCards(6);
         });
         Engine.Step(2);
+        Assert.InRange(Card(hud, 4).anchoredPosition.y, -1000.1f, -999.9f);
         Assert.InRange(Card(hud, 5).anchoredPosition.y, -1000.1f, -999.9f);
         player.TakeDamage(3, false, false);
         Engine.Step(70);
