@@ -255,12 +255,11 @@ public class InventoryController : MonoBehaviour {
     /// Only updates visibility if tabs exist (prepared but not required).
     /// </summary>
     private void UpdateTabVisuals() {
-        // Only the weapons and specials tabs are checked, so if cosmeticsTab is null while both of
-        // those are set, this line throws.
+        // Only the weapons and specials tabs decide the branch; cosmeticsTab may be unset in both.
         if (weaponsTab != null && specialsTab != null) {
             weaponsTab.SetActive(currentTab == 0);
             specialsTab.SetActive(currentTab == 1);
-            cosmeticsTab.SetActive(currentTab == 2);
+            if (cosmeticsTab != null) cosmeticsTab.SetActive(currentTab == 2);
         } else {
             if (weaponsTab != null) weaponsTab.SetActive(true);
             if (specialsTab != null) specialsTab.SetActive(false);

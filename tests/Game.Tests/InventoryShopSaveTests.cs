@@ -184,6 +184,7 @@ public class InventoryShopSaveTests : TestBase
     public void InventoryIgnoresItsKeyUnderTheOverlayAndItsCloseButtonRestoresEveryMap()
     {
         Level();
+        inv.panel.cosmeticsTab = null;
         Engine.Step(2);
         SteamHost.SetOverlay(true);
         Hold("<Keyboard>/i");
@@ -195,6 +196,7 @@ public class InventoryShopSaveTests : TestBase
         inv.panel.CloseInventory();
         Assert.False(inv.panel.childCanvas.activeSelf);
         Assert.True(OtherMapsOn);
+        NoErrors();
     }
 
     // ---- J45 restore at start, weapon lookup ----
