@@ -222,7 +222,7 @@ public class ShopItemController : MonoBehaviour
         }
 
         // Set dialogue message to instruct purchase
-        dialogue.SetMessage("good choice! EQUIP in INVENTORY");
+        if (dialogue != null) dialogue.SetMessage("good choice! EQUIP in INVENTORY");
 
         // Spend money
         bool ok = SaveManager.Instance.SpendMoney(cost);

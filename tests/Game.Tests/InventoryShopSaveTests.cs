@@ -512,6 +512,7 @@ public class InventoryShopSaveTests : TestBase
         Engine.Step(3);
         Hold("<Keyboard>/w");
         Engine.Step(2);
+        offer.dialogue = null;
         offer.PurchaseItem();
         Assert.True(SaveManager.Instance.SpendMoney(50));
 
