@@ -19,6 +19,8 @@ public class ShopItemController : MonoBehaviour
     public TextSequenceController dialogue;
     public TMP_Text costText;
     private Coroutine shakeCoroutine;
+    private Vector3 spriteRestPos;
+    private Vector3 highlightRestPos;
     private GameObject selectableChild;
 
     [Header("Sound References")]
@@ -396,12 +398,15 @@ public class ShopItemController : MonoBehaviour
         // With no sprite there is no shake, and shakeCoroutine keeps its old handle; StopCoroutine
         // on a finished coroutine does no harm.
         if (objSprite == null) yield break;
-        Vector3 spriteStartPos = objSprite.transform.localPosition;
-        Vector3 highlightStartPos = Vector3.zero;
-        if (highlight != null)
+        // A shake that stopped an unfinished one (its handle is still set here) left the sprite and
+        // highlight offset, so the rest positions are taken only when no shake was cut short.
+        if (shakeCoroutine == null)
         {
-            highlightStartPos = highlight.rectTransform.localPosition;
+            spriteRestPos = objSprite.transform.localPosition;
+            highlightRestPos = highlight != null ? highlight.rectTransform.localPosition : Vector3.zero;
         }
+        Vector3 spriteStartPos = spriteRestPos;
+        Vector3 highlightStartPos = highlightRestPos;
 
         float duration = 0.2f;
         float strength = 6f;

@@ -492,8 +492,12 @@ public class InventoryShopSaveTests : TestBase
         Engine.Step(3);
         Hold("<Keyboard>/w");
         Engine.Step(2);
+        Vector3 rest = offer.objSprite.transform.localPosition;
         offer.PurchaseItem();
         Engine.Step(1);
+        offer.PurchaseItem();
+        Engine.Step(20);
+        Assert.Equal(rest, offer.objSprite.transform.localPosition);
         Assert.Equal(60, SaveManager.Instance.GetMoney());
         Assert.False(inv.shotgun.gameObject.activeSelf);
         Assert.True(offer.errorSound.sound.isPlaying);
