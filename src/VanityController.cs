@@ -61,7 +61,7 @@ public class VanityController : MonoBehaviour {
         currentOffsetY = offsetY;
         currentRotation = 0;
         orbitAngle = 0f;
-        hardFollowTimer = 0f;
+        hardFollowTimer = hardFollowDuration;
 
         // Snap to initial position so it doesn't lerp in from elsewhere
         if (player != null) {
