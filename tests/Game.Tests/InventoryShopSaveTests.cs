@@ -184,6 +184,7 @@ public class InventoryShopSaveTests : TestBase
     public void InventoryIgnoresItsKeyUnderTheOverlayAndItsCloseButtonRestoresEveryMap()
     {
         Level();
+        inv.panel.cosmeticsTab = null;
         Engine.Step(2);
         SteamHost.SetOverlay(true);
         Hold("<Keyboard>/i");
@@ -195,6 +196,7 @@ public class InventoryShopSaveTests : TestBase
         inv.panel.CloseInventory();
         Assert.False(inv.panel.childCanvas.activeSelf);
         Assert.True(OtherMapsOn);
+        NoErrors();
     }
 
     // ---- J45 restore at start, weapon lookup ----
@@ -490,8 +492,12 @@ public class InventoryShopSaveTests : TestBase
         Engine.Step(3);
         Hold("<Keyboard>/w");
         Engine.Step(2);
+        Vector3 rest = offer.objSprite.transform.localPosition;
         offer.PurchaseItem();
         Engine.Step(1);
+        offer.PurchaseItem();
+        Engine.Step(20);
+        Assert.Equal(rest, offer.objSprite.transform.localPosition);
         Assert.Equal(60, SaveManager.Instance.GetMoney());
         Assert.False(inv.shotgun.gameObject.activeSelf);
         Assert.True(offer.errorSound.sound.isPlaying);
@@ -510,6 +516,7 @@ public class InventoryShopSaveTests : TestBase
         Engine.Step(3);
         Hold("<Keyboard>/w");
         Engine.Step(2);
+        offer.dialogue = null;
         offer.PurchaseItem();
         Assert.True(SaveManager.Instance.SpendMoney(50));
 
