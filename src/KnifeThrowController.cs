@@ -420,12 +420,14 @@ public class KnifeThrowController : MonoBehaviour
 
     private void HandleEnemyHit(EnemyController enemy)
     {
+        targetEnemy = enemy.transform;
         enemy.TakeDamage(knifeDamage);
         DoHitEffects();
     }
 
     private void HandleSegmentHit(TrashBossSegmentController bossSegment)
     {
+        targetEnemy = bossSegment.transform;
         bossSegment.TakeDamage(knifeDamage);
         DoHitEffects();
     }
@@ -433,6 +435,7 @@ public class KnifeThrowController : MonoBehaviour
     // Manejar impacto contra BossController
     private void HandleBossHit(BossController boss)
     {
+        targetEnemy = boss.transform;
         boss.TakeDamage(knifeDamage);
         DoHitEffects();
     }

@@ -70,6 +70,23 @@ public class SpecialTests : TestBase
         NoErrors();
     }
 
+    [Fact]
+    public void KnifeSticksToTheFoeItHitsNotTheOneItAimedAt()
+    {
+        GameObject prefab = KnifePrefab();
+        EnemyController aimed = null, hit = null;
+        Scene(() => { Arena(); aimed = Enemy(new Vector3(6f, 0f)); hit = Enemy(new Vector3(3f, 7f)); });
+        Engine.Step(2);
+        KnifeThrowController knife = Spawn<KnifeThrowController>(prefab, Vector3.zero);
+        Engine.Step(2);
+        hit.transform.position = new Vector3(3f, 0f);
+        Engine.Step(60);
+        Assert.Equal(6f, hit.healthPoints);
+        Assert.Equal(10f, aimed.healthPoints);
+        Assert.Equal(hit.transform.position, knife.transform.position);
+        NoErrors();
+    }
+
     static GameObject ScissorsPrefab() => Engine.Prefab("Scissors", go =>
     {
         go.layer = L("Bullet");
