@@ -87,6 +87,12 @@ public class SwordController : GunController {
         }
     }
 
+    // A target already inside the trigger when a swing starts sends no new enter, so it is hit
+    // while it stays.
+    private void OnTriggerStay2D(Collider2D collision) {
+        OnTriggerEnter2D(collision);
+    }
+
     public override void Init() {
         base.Init();
         swordspin.sound.enabled = false;

@@ -561,6 +561,11 @@ public class WeaponTests : TestBase
         Engine.Step(20);
         Assert.Equal(7f, enemy.healthPoints);
         Assert.Equal(1, TempCount("Swoon"));
+        // The foe still stands in the sword's reach: the next swing hits it without a new enter.
+        InputHost.Release(Fire);
+        Engine.Step(1);
+        Hold(Fire, 1, 20);
+        Assert.Equal(4f, enemy.healthPoints);
         NoErrors();
     }
 
