@@ -305,7 +305,7 @@ public class GunController : MonoBehaviour
                     {
                         player.rb.AddForce(new Vector2(playerRecoilValue * playerRecoilForce, 0f) * Time.fixedDeltaTime, ForceMode2D.Impulse);
                     }
-                    else if (player.currentState == PlayerController.state.walk && !playerRecoilWhileMoving)
+                    else if (player.currentState != PlayerController.state.walk && !playerRecoilWhileMoving)
                     {
                         player.rb.AddForce(new Vector2(playerRecoilValue, 0f) * Time.fixedDeltaTime, ForceMode2D.Impulse);
                     }
