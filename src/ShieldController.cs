@@ -466,10 +466,10 @@ public class ShieldController : MonoBehaviour {
             Vector3 flipScale = transform.localScale;
             // offsetX is rewritten every frame so that its sign follows facing. Only its magnitude
             // from the inspector is kept.
-            if (player.isFacingRight) { offsetX = Mathf.Abs(offsetX); flipScale.x = 1f;  } 
-            else if (!player.isFacingRight) { offsetX = -Mathf.Abs(offsetX); flipScale.x = -1f; }
-            // This sets scale x to ±1 every frame, so the 2.5 scale from ScaleImpact is replaced
-            // on the following Update.
+            if (player.isFacingRight) { offsetX = Mathf.Abs(offsetX); flipScale.x = Mathf.Abs(flipScale.x);  } 
+            else if (!player.isFacingRight) { offsetX = -Mathf.Abs(offsetX); flipScale.x = -Mathf.Abs(flipScale.x); }
+            // Only the sign of scale x follows facing, so the 2.5 scale from ScaleImpact stays
+            // uniform until ResetScale.
             transform.localScale = flipScale;
         }
     }
