@@ -309,7 +309,8 @@ public class ScissorsController : MonoBehaviour
 
     void OnDestroy()
     {
-        // Runs on every destroy, including the lifetime cap and off-screen removal, and also when
+        if (!gameObject.scene.isLoaded) return;
+        // Runs on every destroy, including the lifetime cap and off-screen removal, but not when
         // the scene unloads.
         if (scissorDead != null)
         {

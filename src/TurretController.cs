@@ -351,7 +351,8 @@ public class TurretController : MonoBehaviour {
     /// Triggers impulse and spawns death VFX to TemporaryObjects container when turret is destroyed.
     /// </summary>
     private void OnDestroy() {
-        // This also runs when the scene unloads, as well as at the 10-second expiry.
+        if (!gameObject.scene.isLoaded) return;
+        // This runs at the 10-second expiry, but not when the scene unloads.
         impulse.GenerateImpulse();
         if (turretDie != null && temporaryObjectsParent != null) {
             Instantiate(turretDie, transform.position, Quaternion.identity, temporaryObjectsParent);
