@@ -311,10 +311,10 @@ public class TurretController : MonoBehaviour {
                 recoilOffset = Vector3.Lerp(recoilOffset, recoilDirection * recoilForce, recoilSpeed * Time.fixedDeltaTime);
                 
                 if (impulse != null) {
-                    impulse.GenerateImpulseWithForce(shakeIntensity);
-                    // DefaultVelocity is set after the impulse has been generated, so the new
-                    // direction is used by the next shot's shake.
+                    // DefaultVelocity is set before the impulse is generated, so each shot's shake
+                    // follows its own direction.
                     impulse.DefaultVelocity = new Vector2(-turretHead.right.x / 2, -turretHead.right.y / 2);
+                    impulse.GenerateImpulseWithForce(shakeIntensity);
                 }
             } else if (!hasShotCheck) {
                 recoilOffset = Vector3.Lerp(recoilOffset, Vector3.zero, recoilSpeed * Time.deltaTime);
