@@ -104,8 +104,8 @@ public class AfterImageController : MonoBehaviour
 
         if (toCreateMaterial != null)
         {
-            // Copy the source material
-            newImgSprite.material = new Material(toCreateMaterial);
+            // Share the source material, so no material is made per copy
+            newImgSprite.sharedMaterial = toCreateMaterial;
         }
         else
         {
@@ -118,7 +118,7 @@ public class AfterImageController : MonoBehaviour
         {
             if (whiteMaterial != null)
             {
-                newImgSprite.material = new Material(whiteMaterial);
+                newImgSprite.sharedMaterial = whiteMaterial;
             }
 
             // Use custom color
