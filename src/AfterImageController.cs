@@ -104,8 +104,8 @@ public class AfterImageController : MonoBehaviour
 
         if (toCreateMaterial != null)
         {
-            // Share the source material, so no material is made per copy
-            newImgSprite.sharedMaterial = toCreateMaterial;
+            // Copy the source material
+            newImgSprite.material = new Material(toCreateMaterial);
         }
         else
         {
