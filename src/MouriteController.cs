@@ -516,7 +516,8 @@ public class MouriteController : BossController
 
 	void OnDestroy()
 	{
-		// The dead prefab is spawned whenever this object is destroyed, including on scene unload.
+		// The dead prefab is spawned when this object is destroyed in a loaded scene, not on scene unload.
+		if (!gameObject.scene.isLoaded) return;
 		Instantiate(mouriteDead, this.transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
 	}
 

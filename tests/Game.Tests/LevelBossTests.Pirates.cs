@@ -147,6 +147,12 @@ public partial class LevelBossTests
         Seconds(1.6f);
         Assert.True(m == null);
         Assert.Single(Spawned("mouriteDead"));
+        // One still alive when the level unloads leaves no corpse.
+        Mourite(new Vector3(8f, 0f, 0f));
+        Engine.RegisterScene("Next", () => Obj("NextLevel"));
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Next");
+        Engine.Step(2);
+        Assert.Null(GameObject.Find("mouriteDead(Clone)"));
         NoErrors();
     }
 
