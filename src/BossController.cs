@@ -177,7 +177,7 @@ public class BossController : MonoBehaviour
 		{
 			// Contact damage hits every frame the boxes overlap; any throttling is left to
 			// player.TakeDamage.
-			hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.size, 0f, LayerMask.GetMask("Player"));
+			hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.bounds.size, 0f, LayerMask.GetMask("Player"));
 			if (hitboxDetect && !waveHitCooldown && canHurtPlayer)
 			{
 				player.TakeDamage(contactDamage, false, true);

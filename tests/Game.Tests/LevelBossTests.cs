@@ -94,9 +94,14 @@ public partial class LevelBossTests : TestBase
         boss.waveHitCooldown = false;
         Engine.Step(1);
         Assert.Equal(3, player.healthPoints);
+        // A scaled-up boss hurts with its whole scaled box.
+        boss.transform.localScale = new Vector3(4f, 4f, 1f);
+        boss.transform.position = new Vector3(1f, 0f, 0f);
+        Seconds(1.5f);
+        Assert.Equal(2, player.healthPoints);
         boss.healthPoints = 0f;
         Seconds(1.5f);
-        Assert.Equal(3, player.healthPoints);
+        Assert.Equal(2, player.healthPoints);
         NoErrors();
     }
 
