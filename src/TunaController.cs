@@ -597,7 +597,7 @@ public class TunaController : BossController
                     isCrossingOver = true;
                     // The cross-over target is 4 units past the player on the far side and 2 units
                     // above, so the boss aims to jump over.
-                    crossOverTarget = player.transform.position + new Vector3(-playerDirection * 4f, 2f, 0f);
+                    crossOverTarget = player.transform.position + new Vector3(playerDirection * 4f, 2f, 0f);
                     crossOverTimer = 1.5f;
                 }
             }

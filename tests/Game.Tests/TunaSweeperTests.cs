@@ -57,6 +57,19 @@ public partial class LateBossTests
     }
 
     [Fact]
+    public void TunaCrossesOverAPlayerStandingHigherUp()
+    {
+        PlayerController player = null;
+        TunaController tuna = null;
+        Scene(() => (player, _, tuna) = (Arena(3f), Scenes.Ground(V(3f, 2.5f), new Vector2(2f, 1f)), Tuna(Vector3.zero)));
+        player.transform.position = V(3f, 3.5f);
+        float toPlayer = 0f;
+        StepUntil(() => tuna.isCrossingOver && (toPlayer = player.transform.position.x - tuna.transform.position.x) != 0f, 20f);
+        Engine.Step(1);
+        Assert.Equal(Mathf.Sign(toPlayer), Mathf.Sign(tuna.moveX));
+    }
+
+    [Fact]
     public void TunaEscapesAPitOnlyADoubleJumpClears()
     {
         TunaController tuna = null;
