@@ -145,13 +145,13 @@ public class PiratesController : MonoBehaviour
     {
         if (hasDied)
         {
-            if (music.volume != 0)
+            if (music.volume > 0.001f)
             {
-                // This lerp approaches zero without landing on it exactly, so the stop branch
-                // relies on float rounding reaching zero.
+                // This lerp approaches zero without landing on it exactly (it stalls at a tiny
+                // value), so the music stops once it is inaudible.
                 music.volume = Mathf.Lerp(music.volume, 0, 1f * Time.deltaTime);
             }
-            else if (music.volume == 0)
+            else
             {
                 music.Stop();
                 music.clip = null;
