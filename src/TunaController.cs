@@ -1024,7 +1024,7 @@ public class TunaController : BossController
             afterImages.CreateAfterImages();
             djump.sound.enabled = true;
         }
-        else if (groundCheck && !fleeCheck)
+        else if (groundCheck && !fleeCheck && !ignoreGroundCheck)
         {
             StartScaleTween(Vector3.one, 0.1f);
             djump.sound.enabled = false;
