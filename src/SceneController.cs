@@ -205,7 +205,8 @@ public class SceneController : MonoBehaviour
         while (!levelsDone)
         {
             // After activationTimeout, every unfinished level op is pushed to activate, then six
-            // frames pass before continuing.
+            // frames pass and the level ops are waited for, so newScenes[0] is loaded when phase 3
+            // makes it active.
             if (Time.realtimeSinceStartup - actStart > activationTimeout)
             {
                 
@@ -224,6 +225,7 @@ public class SceneController : MonoBehaviour
                     ? $"[SceneController] Forced activation for: {string.Join(", ", stuck)}"
                     : "[SceneController] Activation timeout — no non-persistent ops found to force.");
                 for (int i = 0; i < 6; i++) yield return null;
+                for (int i = 0; i < ops.Count; i++) if (i != persistentIndex && ops[i] != null) yield return ops[i];
                 break;
             }
 

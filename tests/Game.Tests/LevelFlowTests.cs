@@ -140,12 +140,14 @@ public class LevelFlowTests : TestBase
         Assert.Equal(-5f, player.transform.position.x, 1);
     }
 
-    [Theory, InlineData(true), InlineData(false)]
-    public void LevelScenesLoadAdditivelyBesideThePersistentScene(bool persistentLoaded)
+    // slowLoad: a load queued before the level's holds it back for a second, as a slow disk would.
+    [Theory, InlineData(true, false), InlineData(false, false), InlineData(false, true)]
+    public void LevelScenesLoadAdditivelyBesideThePersistentScene(bool persistentLoaded, bool slowLoad)
     {
         SceneController loader = null;
         Engine.RegisterScene("Persistent", () => player = Scenes.Player(Vector3.zero));
         Engine.RegisterScene("Room2", () => Scenes.Ground(new Vector3(0, -3, 0), new Vector2(20, 1)));
+        Engine.RegisterScene("Slow", () => { });
         Scene(() =>
         {
             Scenes.Ground(new Vector3(0, -1, 0), new Vector2(20, 1));
@@ -153,11 +155,15 @@ public class LevelFlowTests : TestBase
             (loader.persistentScene, loader.newScenes) = ("Persistent", new[] { "Room2", "Persistent" });
         }, "Room1");
         if (persistentLoaded) SceneManager.LoadSceneAsync("Persistent", LoadSceneMode.Additive);
+        AsyncOperation slow = SceneManager.LoadSceneAsync("Slow", LoadSceneMode.Additive);
+        slow.allowSceneActivation = !slowLoad;
         Engine.Step(30);
         loader.LoadScenesAdditive();
         Assert.False(persistentLoaded && player.rb.simulated);
         Engine.Step(60);
-        Assert.Equal("Persistent,Room2", string.Join(",", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name).OrderBy(n => n)));
+        slow.allowSceneActivation = true;
+        Engine.Step(60);
+        Assert.Equal("Persistent,Room2,Slow", string.Join(",", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name).OrderBy(n => n)));
         Assert.Equal("Room2", SceneManager.GetActiveScene().name);
         Assert.True(loader == null && player.rb.simulated);
         Assert.Equal(-2f, player.transform.position.y, 1);
