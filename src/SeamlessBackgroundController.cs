@@ -66,8 +66,8 @@ public class SeamlessBackgroundController : MonoBehaviour
 
     void Start()
     {
-        // default to main camera
-        cam = Camera.main;
+        // default to main camera; with none tagged, the camera found in Awake stays
+        if (Camera.main != null) cam = Camera.main;
     }
 
     /// <summary>
@@ -120,8 +120,8 @@ public class SeamlessBackgroundController : MonoBehaviour
             else return;
         }
 
-        // default to main camera
-        cam = Camera.main;
+        // default to main camera; with none tagged, the camera found in Awake stays
+        if (Camera.main != null) cam = Camera.main;
 
         if (!running) return;
 

@@ -552,14 +552,15 @@ public class LevelObjectTests : TestBase
         Assert.Equal(hillsX + 2f, hills.transform.position.x, 3);
     }
 
-    [Fact]
-    public void SeamlessBackgroundScrollsOnceSeenAndRecyclesTheLeftSegment()
+    [Theory, InlineData(true), InlineData(false)]
+    public void SeamlessBackgroundScrollsOnceSeenAndRecyclesTheLeftSegment(bool mainCamera)
     {
         Transform[] segs = null;
         Camera cam = null;
         SeamlessBackgroundController bg = InLevel(Vector3.zero, () =>
         {
             cam = Scenes.Camera(new Vector3(100, 0, 0));
+            if (!mainCamera) cam.gameObject.tag = "Untagged";
             var row = new GameObject("Row").transform;
             segs = new[] { -10f, 0f, 10f }.Select(x => Scenes.Object("Seg", new Vector3(x, 0, 0), row).AddComponent<SpriteRenderer>().transform).ToArray();
             foreach (Transform t in segs) t.localScale = new Vector3(10, 5, 1);
