@@ -38,6 +38,8 @@ public class FloatFlowerController : MonoBehaviour
 			{
 				this.equip.PlaySound(0.15f, false);
 				this.hasFlower = true;
+				// The flower follows the player who picked it, also one spawned after Init.
+				this.player = playerController;
 				this.flowerTimer = 0f;
 				Vector3 vector = new Vector3(base.transform.position.x - 1f, base.transform.position.y + 1f);
 				GameObject gameObject = GameObject.Find("TemporaryObjects");

@@ -390,7 +390,10 @@ public class LevelObjectTests : TestBase
         Engine.Step(15);
         Assert.False(player.lowGravity);
         Assert.Equal(3f, flower.transform.position.x);
-        MovePlayer(3, 0, 2);
+        Object.Destroy(player.gameObject);
+        Engine.Step(1);
+        player = Scenes.Player(new Vector3(3, 0, 0));
+        Engine.Step(2);
         Assert.True(player.lowGravity);
         Object.Destroy(flower.gameObject);
         Engine.Step(1);
