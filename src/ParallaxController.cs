@@ -97,7 +97,8 @@ public class ParallaxController : MonoBehaviour
             }
         }
 
-        // Stored after moving so the next frame's delta counts only new camera motion.
-        previousTargetPos = target.position;
+        // Stored after moving so the next frame's delta counts only camera motion not yet applied;
+        // with smoothing, the part the Lerp left out carries into the next frames.
+        previousTargetPos = smoothCheck ? Vector3.Lerp(previousTargetPos, target.position, Time.deltaTime * smoothSpeed) : target.position;
     }
 }

@@ -553,6 +553,10 @@ public class LevelObjectTests : TestBase
         Engine.Step(1);
         Assert.Equal(45f, sky.transform.position.x, 3);
         Assert.Equal(hillsX + 2f, hills.transform.position.x, 3);
+        hills.smoothCheck = true;
+        cam.transform.position = new Vector3(58, 2, -10);
+        Engine.Step(90);
+        Assert.Equal(hillsX + 4f, hills.transform.position.x, 2);
     }
 
     [Theory, InlineData(true), InlineData(false)]
