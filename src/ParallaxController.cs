@@ -28,6 +28,13 @@ public class ParallaxController : MonoBehaviour
         Init();
     }
 
+    void OnEnable()
+    {
+        // A layer switched off by a parallax trigger skips the camera motion made while it was off.
+        if (target != null)
+            previousTargetPos = target.position;
+    }
+
     void LateUpdate()
     {
         Parallax();

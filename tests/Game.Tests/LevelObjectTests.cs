@@ -557,6 +557,9 @@ public class LevelObjectTests : TestBase
         cam.transform.position = new Vector3(58, 2, -10);
         Engine.Step(90);
         Assert.Equal(hillsX + 4f, hills.transform.position.x, 2);
+        sky.enabled = true;
+        Engine.Step(1);
+        Assert.Equal(45f, sky.transform.position.x, 3);
     }
 
     [Theory, InlineData(true), InlineData(false)]
