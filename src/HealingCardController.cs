@@ -117,8 +117,8 @@ public class HealingCardController : MonoBehaviour
 			// This stops the float and flip before the genie effect, so they can't fight over the
 			// transform.
 			base.StopAllCoroutines();
-			// Uses the collider's PlayerController. If it has none, this call fails.
-			base.StartCoroutine(this.GenieEffectAnimation(component.transform));
+			// Flies to the collider, so a player hitbox without its own PlayerController works too.
+			base.StartCoroutine(this.GenieEffectAnimation(collision.transform));
 		}
 	}
 
