@@ -60,11 +60,11 @@ public class FloatEffectController : MonoBehaviour
     private void Rotate()
     {
         // Get offset for rotations.
-        float xOffset = Mathf.Sin(Time.time);
-        float yOffset = Mathf.Cos(Time.time);
+        float xOffset = Mathf.Sin(Time.time + phaseOffset);
+        float yOffset = Mathf.Cos(Time.time + phaseOffset);
 
         // Apply xy-axis rotation ([10,10] max rotation, adjust with rotDamp).
-        Quaternion target = startRot * Quaternion.Euler(xOffset * 10f/rotDamp + phaseOffset, yOffset * 10f/rotDamp + phaseOffset, 0f);
+        Quaternion target = startRot * Quaternion.Euler(xOffset * 10f/rotDamp, yOffset * 10f/rotDamp, 0f);
         transform.rotation = target;
     }
 }
