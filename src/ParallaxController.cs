@@ -28,6 +28,13 @@ public class ParallaxController : MonoBehaviour
         Init();
     }
 
+    void OnEnable()
+    {
+        // A layer switched off by a parallax trigger skips the camera motion made while it was off.
+        if (target != null)
+            previousTargetPos = target.position;
+    }
+
     void LateUpdate()
     {
         Parallax();
@@ -97,7 +104,8 @@ public class ParallaxController : MonoBehaviour
             }
         }
 
-        // Stored after moving so the next frame's delta counts only new camera motion.
-        previousTargetPos = target.position;
+        // Stored after moving so the next frame's delta counts only camera motion not yet applied;
+        // with smoothing, the part the Lerp left out carries into the next frames.
+        previousTargetPos = smoothCheck ? Vector3.Lerp(previousTargetPos, target.position, Time.deltaTime * smoothSpeed) : target.position;
     }
 }

@@ -390,7 +390,10 @@ public class LevelObjectTests : TestBase
         Engine.Step(15);
         Assert.False(player.lowGravity);
         Assert.Equal(3f, flower.transform.position.x);
-        MovePlayer(3, 0, 2);
+        Object.Destroy(player.gameObject);
+        Engine.Step(1);
+        player = Scenes.Player(new Vector3(3, 0, 0));
+        Engine.Step(2);
         Assert.True(player.lowGravity);
         Object.Destroy(flower.gameObject);
         Engine.Step(1);
@@ -550,16 +553,24 @@ public class LevelObjectTests : TestBase
         Engine.Step(1);
         Assert.Equal(45f, sky.transform.position.x, 3);
         Assert.Equal(hillsX + 2f, hills.transform.position.x, 3);
+        hills.smoothCheck = true;
+        cam.transform.position = new Vector3(58, 2, -10);
+        Engine.Step(90);
+        Assert.Equal(hillsX + 4f, hills.transform.position.x, 2);
+        sky.enabled = true;
+        Engine.Step(1);
+        Assert.Equal(45f, sky.transform.position.x, 3);
     }
 
-    [Fact]
-    public void SeamlessBackgroundScrollsOnceSeenAndRecyclesTheLeftSegment()
+    [Theory, InlineData(true), InlineData(false)]
+    public void SeamlessBackgroundScrollsOnceSeenAndRecyclesTheLeftSegment(bool mainCamera)
     {
         Transform[] segs = null;
         Camera cam = null;
         SeamlessBackgroundController bg = InLevel(Vector3.zero, () =>
         {
             cam = Scenes.Camera(new Vector3(100, 0, 0));
+            if (!mainCamera) cam.gameObject.tag = "Untagged";
             var row = new GameObject("Row").transform;
             segs = new[] { -10f, 0f, 10f }.Select(x => Scenes.Object("Seg", new Vector3(x, 0, 0), row).AddComponent<SpriteRenderer>().transform).ToArray();
             foreach (Transform t in segs) t.localScale = new Vector3(10, 5, 1);
