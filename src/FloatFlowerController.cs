@@ -128,8 +128,8 @@ public class FloatFlowerController : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		// Clears low gravity even if the flower wasn't held. It assumes the player still exists.
-		this.player.lowGravity = false;
+		// Clears low gravity even if the flower wasn't held, on the player it last knew, if any.
+		if (this.player != null) this.player.lowGravity = false;
 	}
 
 	[Header("References")]

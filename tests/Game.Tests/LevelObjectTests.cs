@@ -398,6 +398,13 @@ public class LevelObjectTests : TestBase
         Object.Destroy(flower.gameObject);
         Engine.Step(1);
         Assert.False(player.lowGravity);
+        Object.Destroy(player.gameObject);
+        Engine.Step(1);
+        flower = Trigger<FloatFlowerController>(new Vector3(3, 0, 0));
+        Engine.Step(1);
+        Object.Destroy(flower.gameObject);
+        Engine.Step(1);
+        NoErrors();
     }
 
     [Fact]
