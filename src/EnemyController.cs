@@ -177,7 +177,7 @@ public class EnemyController : MonoBehaviour
     {
         if (canHurtPlayer && !deathCheck)
         {
-            Vector2 size = collider.size;
+            Vector2 size = collider.bounds.size;
 
             hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, size, 0f, LayerMask.GetMask("Player"));
             // waveHitCooldown suppresses contact damage while set, since the check otherwise runs

@@ -130,7 +130,7 @@ public class TombsterController : EnemyController
             hitboxDetect =
                 Physics2D.OverlapBox(
                     collider.bounds.center,
-                    collider.size,
+                    collider.bounds.size,
                     0f,
                     LayerMask.GetMask("Player"));
 

@@ -178,6 +178,11 @@ public class EnemyTests : TestBase
         player.iFrameTimeCount = 0f;
         Engine.Step(3);
         Assert.Equal(2, player.healthPoints);
+
+        // A prefab scaled ×4 reaches the player from 2.2 away.
+        Enemy<EnemyController>(new Vector3(2.2f, 0f, 0f), set: x => x.transform.localScale = new Vector3(4f, 4f, 1f));
+        Engine.Step(2);
+        Assert.Equal(1, player.healthPoints);
     }
 
     [Fact]
