@@ -330,10 +330,10 @@ public class TombsterController : EnemyController
 
                     moveDir += separationForce.normalized * separationStrength * separationForce.magnitude;
 
-                    // Each neighbour weight is at most 1, so the averaged push is at most 1. For
-                    // example, with radius 2 and push 0.5, density is (2 - 0.5) / 2 = 0.75, and
-                    // speed leans 75% toward crowdSpeedMultiplier.
-                    float density = Mathf.Clamp01((separationRadius - separationForce.magnitude) / separationRadius);
+                    // Each neighbour weight is at most 1, so the averaged push is at most 1 and
+                    // serves as the density. For example, with push 0.75, speed leans 75% toward
+                    // crowdSpeedMultiplier.
+                    float density = Mathf.Clamp01(separationForce.magnitude);
 
                     float speedMultiplier = Mathf.Lerp(1f, crowdSpeedMultiplier, density);
 

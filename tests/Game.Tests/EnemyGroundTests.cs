@@ -235,6 +235,14 @@ public class EnemyGroundTests : TestBase
         ray.transform.position = wave.transform.position + new Vector3(1.5f, 0f, 0f);
         Engine.Step(15);
         Assert.True(wave.GetComponent<Rigidbody2D>().linearVelocity.x < 0f);
+        // Without the push, a close neighbour behind slows it more than a far one.
+        wave.separationStrength = 0f;
+        float Speed(float gap)
+        {
+            for (int i = 0; i < 30; i++) { ray.transform.position = wave.transform.position + new Vector3(gap, 0f, 0f); Engine.Step(1); }
+            return wave.GetComponent<Rigidbody2D>().linearVelocity.x;
+        }
+        Assert.True(Speed(-1.2f) < Speed(-2.7f));
 
         ray.TakeDamage(1f);
         Engine.Step(1);
