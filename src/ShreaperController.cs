@@ -310,6 +310,12 @@ public class ShreaperController : EnemyController
             player.TakeDamage(1, false, false);
         }
 
+        // The handle is kept until the lights return, so a long lights-out brings no second attack.
+        while (this.lightsOut.lightsOut)
+        {
+            yield return null;
+        }
+
         attackRoutine = null;
     }
 

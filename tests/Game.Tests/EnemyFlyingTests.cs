@@ -240,6 +240,9 @@ public class EnemyFlyingTests : TestBase
         Engine.Step(30);
         Assert.Equal(3, player.healthPoints);
         Assert.Equal(Color.white, s.sprite.color);
+        player.iFrameTimeCount = 0f;
+        Engine.Step(50);
+        Assert.Equal(3, player.healthPoints);
         lights.lightsOut = false;
         Engine.Step(60);
         lights.lightsOut = true;
