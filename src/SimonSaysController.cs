@@ -118,9 +118,9 @@ public class SimonSaysController : MonoBehaviour
                 break;
 
             case SimonAction.Stand:
-                // Stand, Walk and Taunt count only on a state that differs from the one at the
-                // start of the command, so a player who was already doing the action does not get
-                // credit for it.
+                // Stand, Walk and Taunt count only on a change into the state (stateAtCommandStart
+                // follows the player's state after the command starts), so a player who was
+                // already doing the action gets credit only for doing it anew.
                 if (player.currentState == PlayerController.state.idle && stateAtCommandStart != PlayerController.state.idle)
                 {
                     actionPerformed = true;
@@ -142,6 +142,7 @@ public class SimonSaysController : MonoBehaviour
                 }
                 break;
         }
+        stateAtCommandStart = player.currentState;
 
         // While lingering, the first matching action ends the window; it hurts only on a fake
         // command and pays off on a real one.

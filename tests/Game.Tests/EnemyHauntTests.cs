@@ -61,7 +61,7 @@ public class EnemyHauntTests : TestBase
         PlayerController player = null;
         SimonSaysController a = null, b = null;
         Scene(() => { player = Arena(0f); player.maxHealthPoints = player.healthPoints = 20; player.knockback = Vector2.zero; a = Simon(); b = Simon(); });
-        int expected = 20, rounds = 0, fakes = 0, jumps = 0;
+        int expected = 20, rounds = 0, fakes = 0, jumps = 0, stands = 0;
         SimonSaysController shown = null;
         while (rounds < 12 || shown != null)
         {
@@ -71,12 +71,15 @@ public class EnemyHauntTests : TestBase
             if (s != null && s != shown)
             {
                 rounds++;
-                bool real = s.simonText.activeSelf, jump = s.actionText.text == "Jump!";
+                bool real = s.simonText.activeSelf, jump = s.actionText.text == "Jump!", stand = real && s.actionText.text == "Stand!";
                 fakes += real ? 0 : 1;
                 jumps += jump ? 1 : 0;
-                if (jump != real) expected--;
+                stands += stand ? 1 : 0;
+                if (jump != real && !stand) expected--;
                 if (jump) Hold("<Keyboard>/space", 1, 0);
                 Assert.Equal(player.transform.position, s.body.transform.position);
+                // Stepping and stopping again obeys a Stand given while idle.
+                if (stand) Hold("<Keyboard>/d", 5, 0);
             }
             shown = s;
         }
@@ -84,7 +87,7 @@ public class EnemyHauntTests : TestBase
         a.gameObject.SetActive(false);
         b.gameObject.SetActive(false);
         Engine.Step(60);
-        Assert.True(fakes > 0 && fakes < rounds && jumps > 0);
+        Assert.True(fakes > 0 && fakes < rounds && jumps > 0 && stands > 0);
         Assert.Equal(expected, player.healthPoints);
     }
 
