@@ -96,7 +96,10 @@ public class ShrimpiteGunController : GunController
             if (hasShotCheck)
             {
                 recoilOffset.x = Mathf.Lerp(recoilOffset.x, (recoilDir * recoilForce), recoilSpeed * Time.fixedDeltaTime);
-                impulse.GenerateImpulseWithForce(shakeIntensity);
+                if (impulse != null)
+                {
+                    impulse.GenerateImpulseWithForce(shakeIntensity);
+                }
             }
             else
             {

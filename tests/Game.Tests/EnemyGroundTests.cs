@@ -329,6 +329,9 @@ public class EnemyGroundTests : TestBase
         Assert.Equal(ShrimpiteController.state.idle, s.currentState);
         Engine.Step(15);
         Assert.Equal(ShrimpiteController.state.leap, s.currentState);
+        gun.impulse = null;
+        Until(() => s.currentState == ShrimpiteController.state.idle, 180);
+        Assert.Equal(4, Count("ShrimpBullet"));
 
         s.TakeDamage(1f);
         Engine.Step(2);
