@@ -35,10 +35,12 @@ public class RedDevilController : MonoBehaviour
     {
         player = FindFirstObjectByType<PlayerController>()?.transform;
 
-        // This dereferences player without a null check, so Init needs a PlayerController in the
-        // scene.
-        Vector3 pos = new Vector3(player.position.x + -20f, 5f);
-        transform.position = pos;
+        // Without a PlayerController in the scene it stays where it is.
+        if (player != null)
+        {
+            Vector3 pos = new Vector3(player.position.x + -20f, 5f);
+            transform.position = pos;
+        }
 
         // A random phase keeps the devils from wobbling in step; speed varies between 0.9 and 1.1
         // times moveSpeed.

@@ -305,5 +305,9 @@ public class EnemyFlyingTests : TestBase
 
         a.gameObject.SetActive(false);
         Assert.Equal(new Vector3(player.transform.position.x - 20f, 5f, 0f), a.transform.position);
+
+        Scene(() => Devil(), "NoPlayer");
+        Engine.Step(2);
+        NoErrors();
     }
 }
