@@ -373,11 +373,12 @@ public class TreaslassController : EnemyController
                 vel = (Mathf.Abs(player.transform.position.x - transform.position.x) > stopDist) ? (dirToPlayer * walkSpeed) : (-dirToPlayer * walkSpeed);
                 
                 // Edge check
-                if (!EdgeCheck(dirToPlayer))
+                if (!EdgeCheck((int)Mathf.Sign(vel)))
                 {
-                    // If the ledge is on the player's side, it backs away even when the player is
-                    // far off.
-                    vel = -dirToPlayer * walkSpeed;
+                    // A ledge on the side it walks to turns it around, so it backs away from a
+                    // ledge on the player's side even when the player is far off, and never backs
+                    // off a ledge behind it.
+                    vel = -vel;
                 }
             }
 

@@ -251,19 +251,17 @@ public class EnemyGroundTests : TestBase
         Assert.Equal(1, Count("tombDead"));
     }
 
+    static TreaslassController Treaslass(float posX) => Enemy<TreaslassController>(new Vector3(posX, 0f, 0f), gravity: 6f, set: x =>
+    {
+        x.detectRange = 6f; x.walkSpeed = 2f; x.strafeSpeed = 4f; x.acceleration = 20f; x.stopDist = 3f;
+        x.castDistance = 0.6f; x.wallCastDistance = 0.6f; x.wallMask = LayerMask.GetMask("Ground");
+    });
+
     [Fact]
     public void TreaslassWalksHopsAwayHopsInAndDashesThenIdlesOffScreenAndIsFlungDead()
     {
         TreaslassController t = null;
-        Scene(() =>
-        {
-            Arena(0f);
-            t = Enemy<TreaslassController>(new Vector3(4f, 0f, 0f), gravity: 6f, set: x =>
-            {
-                x.detectRange = 6f; x.walkSpeed = 2f; x.strafeSpeed = 4f; x.acceleration = 20f; x.stopDist = 3f;
-                x.castDistance = 0.6f; x.wallCastDistance = 0.6f; x.wallMask = LayerMask.GetMask("Ground");
-            });
-        });
+        Scene(() => { Arena(0f); t = Treaslass(4f); });
         var states = new List<TreaslassController.state> { t.currentState };
         float dash = 0f, first = 0f;
         for (int i = 0; i < 360; i++)
@@ -287,6 +285,11 @@ public class EnemyGroundTests : TestBase
         Assert.Equal(15f, Mathf.Abs(t.rb.linearVelocity.x));
         Engine.Step(130);
         Assert.True(t == null);
+
+        // Backing away from the near player, it stops at the ledge behind it.
+        Scene(() => { Arena(0f, floor: 4f); t = Treaslass(1.2f); }, "Ledge");
+        Seconds(1.2f);
+        Assert.True(t.transform.position.x < 2f);
     }
 
     [Fact]
