@@ -16,7 +16,8 @@ public class LightsOutController : MonoBehaviour
 
 	private void Init()
 	{
-		this.player = UnityEngine.Object.FindFirstObjectByType<PlayerController>().transform;
+		PlayerController playerController = UnityEngine.Object.FindFirstObjectByType<PlayerController>();
+		this.player = ((playerController != null) ? playerController.transform : null);
 	}
 
 	private void Follow()
