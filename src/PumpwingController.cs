@@ -90,7 +90,8 @@ public class PumpwingController : EnemyController
     {
         base.TakeDamage(damageAmount);
 
-        if (currentState != state.die)
+        // A hit starts a chase but leaves a running spin to Spin().
+        if (currentState != state.die && currentState != state.spin)
         {
             EnterChaseState();
         }
