@@ -224,6 +224,7 @@ public class ReaperController : EnemyController {
                     StopCoroutine(attackCoroutine);
                     attackCoroutine = null;
                     attackRoutineRunning = false;
+                    currentState = state.idle;
                 }
             }
         }
