@@ -240,6 +240,9 @@ public class EnemyFlyingTests : TestBase
         Engine.Step(30);
         Assert.Equal(3, player.healthPoints);
         Assert.Equal(Color.white, s.sprite.color);
+        player.iFrameTimeCount = 0f;
+        Engine.Step(50);
+        Assert.Equal(3, player.healthPoints);
         lights.lightsOut = false;
         Engine.Step(60);
         lights.lightsOut = true;
@@ -302,5 +305,9 @@ public class EnemyFlyingTests : TestBase
 
         a.gameObject.SetActive(false);
         Assert.Equal(new Vector3(player.transform.position.x - 20f, 5f, 0f), a.transform.position);
+
+        Scene(() => Devil(), "NoPlayer");
+        Engine.Step(2);
+        NoErrors();
     }
 }

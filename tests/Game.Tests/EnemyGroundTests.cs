@@ -235,6 +235,14 @@ public class EnemyGroundTests : TestBase
         ray.transform.position = wave.transform.position + new Vector3(1.5f, 0f, 0f);
         Engine.Step(15);
         Assert.True(wave.GetComponent<Rigidbody2D>().linearVelocity.x < 0f);
+        // Without the push, a close neighbour behind slows it more than a far one.
+        wave.separationStrength = 0f;
+        float Speed(float gap)
+        {
+            for (int i = 0; i < 30; i++) { ray.transform.position = wave.transform.position + new Vector3(gap, 0f, 0f); Engine.Step(1); }
+            return wave.GetComponent<Rigidbody2D>().linearVelocity.x;
+        }
+        Assert.True(Speed(-1.2f) < Speed(-2.7f));
 
         ray.TakeDamage(1f);
         Engine.Step(1);
@@ -243,19 +251,17 @@ public class EnemyGroundTests : TestBase
         Assert.Equal(1, Count("tombDead"));
     }
 
+    static TreaslassController Treaslass(float posX) => Enemy<TreaslassController>(new Vector3(posX, 0f, 0f), gravity: 6f, set: x =>
+    {
+        x.detectRange = 6f; x.walkSpeed = 2f; x.strafeSpeed = 4f; x.acceleration = 20f; x.stopDist = 3f;
+        x.castDistance = 0.6f; x.wallCastDistance = 0.6f; x.wallMask = LayerMask.GetMask("Ground");
+    });
+
     [Fact]
     public void TreaslassWalksHopsAwayHopsInAndDashesThenIdlesOffScreenAndIsFlungDead()
     {
         TreaslassController t = null;
-        Scene(() =>
-        {
-            Arena(0f);
-            t = Enemy<TreaslassController>(new Vector3(4f, 0f, 0f), gravity: 6f, set: x =>
-            {
-                x.detectRange = 6f; x.walkSpeed = 2f; x.strafeSpeed = 4f; x.acceleration = 20f; x.stopDist = 3f;
-                x.castDistance = 0.6f; x.wallCastDistance = 0.6f; x.wallMask = LayerMask.GetMask("Ground");
-            });
-        });
+        Scene(() => { Arena(0f); t = Treaslass(4f); });
         var states = new List<TreaslassController.state> { t.currentState };
         float dash = 0f, first = 0f;
         for (int i = 0; i < 360; i++)
@@ -279,6 +285,11 @@ public class EnemyGroundTests : TestBase
         Assert.Equal(15f, Mathf.Abs(t.rb.linearVelocity.x));
         Engine.Step(130);
         Assert.True(t == null);
+
+        // Backing away from the near player, it stops at the ledge behind it.
+        Scene(() => { Arena(0f, floor: 4f); t = Treaslass(1.2f); }, "Ledge");
+        Seconds(1.2f);
+        Assert.True(t.transform.position.x < 2f);
     }
 
     [Fact]
@@ -321,6 +332,9 @@ public class EnemyGroundTests : TestBase
         Assert.Equal(ShrimpiteController.state.idle, s.currentState);
         Engine.Step(15);
         Assert.Equal(ShrimpiteController.state.leap, s.currentState);
+        gun.impulse = null;
+        Until(() => s.currentState == ShrimpiteController.state.idle, 180);
+        Assert.Equal(4, Count("ShrimpBullet"));
 
         s.TakeDamage(1f);
         Engine.Step(2);
