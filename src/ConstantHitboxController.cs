@@ -36,7 +36,7 @@ public class ConstantHitboxController : MonoBehaviour
 
     private void HitboxDetect()
     {
-        hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.size, 0f, LayerMask.GetMask("Player"));
+        hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.bounds.size, 0f, LayerMask.GetMask("Player"));
 
         if (hitboxDetect == true && player != null)
         {

@@ -163,7 +163,7 @@ public class SmrogBulletController : MonoBehaviour
     {
         // Overlap uses the collider's unscaled size, not its bounds size, so scaling the bullet
         // does not grow this hitbox.
-        hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.size, 0f, LayerMask.GetMask("Player"));
+        hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.bounds.size, 0f, LayerMask.GetMask("Player"));
 
         // Damage is only dealt while still in flight; a ricocheting shell touching the player does
         // nothing.

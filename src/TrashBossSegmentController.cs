@@ -259,7 +259,7 @@ public class TrashBossSegmentController : MonoBehaviour
         if (deathCheck == false)
         {
             // Detect Player hit + knockback
-            hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.size, 0, LayerMask.GetMask("Player"));
+            hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.bounds.size, 0, LayerMask.GetMask("Player"));
 
             if (hitboxDetect == true)
             {
