@@ -1,7 +1,7 @@
 using Unity.Cinemachine;
 using UnityEngine.Playables;
 
-/// <summary>Heading B: camera, HUD and the player's followers.</summary>
+/// <summary>Camera, HUD and the player's followers.</summary>
 public class CameraAndHudTests : TestBase
 {
     static RectTransform Card(HealthCardController hud, int i) => (RectTransform)hud.transform.GetChild(i);

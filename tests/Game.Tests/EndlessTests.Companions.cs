@@ -5,10 +5,10 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using Object = UnityEngine.Object;
 
-/// <summary>Heading I: the settings panel, custom background and music, and the curse and blessing companions.</summary>
+/// <summary>The settings panel, custom background and music, and the curse and blessing companions.</summary>
 public partial class EndlessTests
 {
-    // ---- J128 ----
+    // ---- settings panel ----
     [Fact]
     public void SettingsPanelOpensOnUpAndClosesOnAHitOrAPause()
     {
@@ -47,7 +47,7 @@ public partial class EndlessTests
         Assert.False(settings.childCanvas.activeSelf);
     }
 
-    // ---- J129 ----
+    // ---- custom background and music ----
     EndlessCustomController custom;
     Texture originalTexture;
     AudioClip originalClip;
@@ -132,7 +132,7 @@ public partial class EndlessTests
         Assert.False(PlayerPrefs.HasKey("SavedImagePath"));
     }
 
-    // ---- J130..J134 companions ----
+    // ---- companions ----
     void Ground()
     {
         Scenes.Managers();

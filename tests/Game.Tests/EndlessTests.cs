@@ -5,7 +5,7 @@ using Unity.Cinemachine;
 using UnityEngine.Events;
 using Object = UnityEngine.Object;
 
-/// <summary>Heading I: the endless run, its items and upgrade hooks, settings, custom media and companions.</summary>
+/// <summary>The endless run, its items and upgrade hooks, settings, custom media and companions.</summary>
 public partial class EndlessTests : TestBase
 {
     // ---- the endless arena as its scene holds it ----
@@ -135,7 +135,7 @@ public partial class EndlessTests : TestBase
 
     static EndlessItemController[] Items() => Object.FindObjectsByType<EndlessItemController>(FindObjectsSortMode.None);
 
-    // ---- J122 ----
+    // ---- start: the first layout and the leaderboard ----
     [Fact]
     public void StartActivatesFirstLayoutWithGatedEnemiesAndShowsTopWaves()
     {
@@ -164,7 +164,7 @@ public partial class EndlessTests : TestBase
         Assert.Equal(expected, endless.leaderboardText.text);
     }
 
-    // ---- J123 ----
+    // ---- cleared layouts: fire, next wave, boss layouts, achievement ----
     [Fact]
     public void ClearedLayoutLightsFireShowsWaveAndRestartsTheNextWrapping()
     {
@@ -230,7 +230,7 @@ public partial class EndlessTests : TestBase
         Assert.False(SteamHost.IsAchieved("endless150"));
     }
 
-    // ---- J124 ----
+    // ---- item waves: spawning, picks and rerolls ----
     [Fact]
     public void FourthWaveSpawnsItemsAndTakesOneBlessingAndOneCurse()
     {
@@ -289,7 +289,7 @@ public partial class EndlessTests : TestBase
         Assert.False(endless.itemSign.activeSelf);
     }
 
-    // ---- J125 ----
+    // ---- death and the next run ----
     [Fact]
     public void DeathSubmitsTheWaveFadesAndTheNextRunShowsTheBest()
     {
@@ -307,7 +307,7 @@ public partial class EndlessTests : TestBase
         Assert.Contains("Your Best</b>: Wave 7  (Rank 1)", endless.leaderboardText.text);
     }
 
-    // ---- J126 ----
+    // ---- picking an item up ----
     [Fact]
     public void UpInsideAnItemPicksItOncePerDamoclesStack()
     {
@@ -351,7 +351,7 @@ public partial class EndlessTests : TestBase
         Assert.Equal(1, endless.damoclesStacks);
     }
 
-    // ---- J127 ----
+    // ---- upgrade hooks ----
     static GameObject GunPrefab() => Engine.Prefab("Gun", go =>
     {
         var g = go.AddComponent<GunController>();

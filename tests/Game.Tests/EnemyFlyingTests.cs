@@ -1,7 +1,7 @@
 using static EnemyTests;
 using Object = UnityEngine.Object;
 
-/// <summary>Heading F: the enemies that fly after the player.</summary>
+/// <summary>The enemies that fly after the player.</summary>
 public class EnemyFlyingTests : TestBase
 {
     static EyeController Eye(Vector3 pos) => Enemy<EyeController>(pos, hp: 3f, parent: Scenes.Object("EyeRoot", Vector3.zero).transform,

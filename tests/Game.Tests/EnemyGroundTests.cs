@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using static EnemyTests;
 using Object = UnityEngine.Object;
 
-/// <summary>Heading F: the enemies that walk, lurk or leap from the ground.</summary>
+/// <summary>The enemies that walk, lurk or leap from the ground.</summary>
 public class EnemyGroundTests : TestBase
 {
     [Fact]

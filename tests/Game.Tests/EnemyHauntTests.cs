@@ -3,7 +3,7 @@ using Unity.Cinemachine;
 using static EnemyTests;
 using Object = UnityEngine.Object;
 
-/// <summary>Heading F: the haunts that test the player (peekaboo, Simon says, watcher, taunthater) and the secret wall.</summary>
+/// <summary>The haunts that test the player (peekaboo, Simon says, watcher, taunthater) and the secret wall.</summary>
 public class EnemyHauntTests : TestBase
 {
     [Fact]

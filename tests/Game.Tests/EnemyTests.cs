@@ -4,7 +4,7 @@ using System.Reflection;
 using Unity.Cinemachine;
 using Object = UnityEngine.Object;
 
-/// <summary>Heading F: the enemy base, corpses and contact hazards, and the builders the enemy tests share.</summary>
+/// <summary>The enemy base, corpses and contact hazards, and the builders the enemy tests share.</summary>
 public class EnemyTests : TestBase
 {
     // A level: managers (TemporaryObjects, tally, pause), the main camera at the origin, a long floor with its top at

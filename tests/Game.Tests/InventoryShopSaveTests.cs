@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UnityEngine.UI;
 
-/// <summary>Heading D: inventory, shop, saved progress, typewriter dialogue and input glyphs.</summary>
+/// <summary>Inventory, shop, saved progress, typewriter dialogue and input glyphs.</summary>
 public class InventoryShopSaveTests : TestBase
 {
     // ---- what the level scene holds: inventory panel, shop, dialogue ----
@@ -151,7 +151,7 @@ public class InventoryShopSaveTests : TestBase
     bool OtherMapsOn => Input.BaseMap.enabled && Input.GunMap.enabled && Input.ShopMap.enabled && Input.PauseMap.enabled;
     static GameObject Selected => EventSystem.current.currentSelectedGameObject;
 
-    // ---- J44 inventory panel ----
+    // ---- inventory panel ----
 
     [Fact]
     public void InventoryOpensOnItsKeyCyclesTabsAndClosesOnBack()
@@ -199,7 +199,7 @@ public class InventoryShopSaveTests : TestBase
         NoErrors();
     }
 
-    // ---- J45 restore at start, weapon lookup ----
+    // ---- restore at start, weapon lookup ----
 
     [Fact]
     public void InventoryStartsClosedAndSpawnsTheSavedEquipment()
@@ -233,7 +233,7 @@ public class InventoryShopSaveTests : TestBase
         Assert.Equal("Shotgun", SaveManager.Instance.GetWeaponData("shotgun").name);
     }
 
-    // ---- J46 / J47 / issue 4: equipping ----
+    // ---- equipping weapons, cosmetics and specials ----
 
     [Fact]
     public void EquippedWeaponSpawnsUnderPersistentWeaponsAndUnequipRemovesIt()
@@ -331,7 +331,7 @@ public class InventoryShopSaveTests : TestBase
         Assert.Same(dash.special, weapons.currentSpecial);
     }
 
-    // ---- J48 cursor, J49 scroll ----
+    // ---- selection cursor and scroll ----
 
     [Fact]
     public void SelectionCursorFollowsTheSelectedButton()
@@ -403,7 +403,7 @@ public class InventoryShopSaveTests : TestBase
         Assert.Equal(0f, scroll.contentRoot.anchoredPosition.y);
     }
 
-    // ---- J50 shop menu, J51 buying, saved progress ----
+    // ---- shop menu, buying, saved progress ----
 
     [Fact]
     public void ShopOpensOnUpInsideItsTriggerShowsSavedMoneyAndClosesOnAHit()
@@ -535,7 +535,7 @@ public class InventoryShopSaveTests : TestBase
         Assert.True(offer.errorSound.sound.isPlaying);
     }
 
-    // ---- J52 shopkeeper ----
+    // ---- shopkeeper ----
 
     [Fact]
     public void ShopkeeperFloatsOrbitsAndPulsesOnlyWhenPlayingOnStart()
@@ -559,7 +559,7 @@ public class InventoryShopSaveTests : TestBase
         Assert.True(Mathf.Abs(still.transform.localPosition.y - 1f) <= 0.05f);
     }
 
-    // ---- J53 typewriter, J54 glyphs ----
+    // ---- typewriter and input glyphs ----
 
     // The options object as the game's scene holds it: its inputActionsAsset is the player's input asset.
     internal static void Glyphs()

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Object = UnityEngine.Object;
 
-/// <summary>Heading H: late bosses and the secret puzzles (shared builders here; the bosses in the other parts).</summary>
+/// <summary>Late bosses and the secret puzzles (shared builders here; the bosses in the other parts).</summary>
 public partial class LateBossTests : TestBase
 {
     static Vector3 V(float x, float y) => new Vector3(x, y, 0f);

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Unity.Cinemachine;
 using UnityEngine.Events;
 
-/// <summary>Heading G: Mourite and its spit, Sponger and the pirates boss rush.</summary>
+/// <summary>Mourite and its spit, Sponger and the pirates boss rush.</summary>
 public partial class LevelBossTests
 {
     static Rigidbody2D Body(Component c, float gravity)

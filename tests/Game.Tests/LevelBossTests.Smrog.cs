@@ -4,7 +4,7 @@ using TMPro;
 using Unity.Cinemachine;
 using UnityEngine.Rendering.Universal;
 
-/// <summary>Heading G: the Smrog fight (trigger, boss, bullet, puff, tail, stem, outro) and the boss title.</summary>
+/// <summary>The Smrog fight (trigger, boss, bullet, puff, tail, stem, outro) and the boss title.</summary>
 public partial class LevelBossTests
 {
     static GameObject PuffPrefab() => Engine.Prefab("puffFollow", go =>

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-/// <summary>Heading G: the boss base and Buckiter (Smrog, Sponger, Mourite and the fights' flow in the other parts).</summary>
+/// <summary>The boss base and Buckiter (Smrog, Sponger, Mourite and the fights' flow in the other parts).</summary>
 public partial class LevelBossTests : TestBase
 {
     // Project settings: bosses (layer Enemy) overlap the player without pushing it.

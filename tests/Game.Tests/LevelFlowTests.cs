@@ -4,7 +4,7 @@ using Unity.Cinemachine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
-/// <summary>Heading J: checkpoints and respawn, room transitions, additive scene loading, the wave arena.</summary>
+/// <summary>Checkpoints and respawn, room transitions, additive scene loading, the wave arena.</summary>
 public class LevelFlowTests : TestBase
 {
     static GameObject Held(string root) => GameObject.Find(root)?.transform.Cast<Transform>().FirstOrDefault()?.gameObject;

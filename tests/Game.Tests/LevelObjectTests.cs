@@ -2,7 +2,7 @@ using System.Linq;
 using Unity.Cinemachine;
 using UnityEngine.Events;
 
-/// <summary>Heading J: level objects, triggers and the ambient and decorative motion helpers.</summary>
+/// <summary>Level objects, triggers and the ambient and decorative motion helpers.</summary>
 public class LevelObjectTests : TestBase
 {
     static GameObject Body(string name, Vector3 pos, string tag = "Untagged", bool dynamic = true)

@@ -6,7 +6,7 @@ using UnityEngine.Audio;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
-/// <summary>Heading E: options load and apply, volume, display, toggles and reset, key rebinding, rebind button, delete save; J9's rumble option.</summary>
+/// <summary>Options load and apply, volume, display, toggles and reset, key rebinding, rebind button, delete save; the rumble option.</summary>
 public class OptionsTests : TestBase
 {
     static T Ui<T>(string name, Transform parent) where T : Component => Scenes.Object(name, Vector3.zero, parent).AddComponent<T>();
@@ -65,7 +65,7 @@ public class OptionsTests : TestBase
         Engine.Step(frames);
     }
 
-    // ---- J55 options load and apply ----
+    // ---- options load and apply ----
 
     [Fact]
     public void SavedOptionsLoadBackIntoANewMenu()
@@ -130,7 +130,7 @@ public class OptionsTests : TestBase
         Assert.True(File.Exists(path));
     }
 
-    // ---- J56 volume ----
+    // ---- volume ----
 
     [Fact]
     public void VolumeSlidersSetMixerDecibelsAndSave()
@@ -153,7 +153,7 @@ public class OptionsTests : TestBase
         Assert.Equal(-80f, Db(o, "Music"));
     }
 
-    // ---- J57 display ----
+    // ---- display ----
 
     [Fact]
     public void DisplaySettersApplyScreenAndQuality()
@@ -186,7 +186,7 @@ public class OptionsTests : TestBase
         Assert.Equal((2, 100f, 240), (QualitySettings.level, QualitySettings.shadowDistance, Application.targetFrameRate));
     }
 
-    // ---- J58 toggles and reset ----
+    // ---- toggles and reset ----
 
     [Fact]
     public void TogglesSaveRefreshTimersAndResetRestoresDefaults()
@@ -224,7 +224,7 @@ public class OptionsTests : TestBase
         Assert.Contains("https://discord.gg/INVITE_CODE", Application.openedUrls);
     }
 
-    // ---- J9 rumble's option ----
+    // ---- the game controller's rumble option ----
 
     [Fact]
     public void GameControllerRumbleObeysTheRumbleOption()
@@ -248,7 +248,7 @@ public class OptionsTests : TestBase
         Assert.Equal((0.4f, 0.6f), (pad.LowFrequency, pad.HighFrequency));
     }
 
-    // ---- J59 key rebinding ----
+    // ---- key rebinding ----
 
     [Fact]
     public void InteractiveRebindTakesTheNextKeyAndSavesIt()
@@ -339,7 +339,7 @@ public class OptionsTests : TestBase
         Assert.Contains(Engine.Logs, l => l.StartsWith("Warning: [OptionsController] bindingIndex 9 out of range"));
     }
 
-    // ---- J60 rebind button ----
+    // ---- rebind button ----
 
     static RebindButtonController RebindButton(string name, Transform parent, string actionPath = null)
     {
@@ -391,7 +391,7 @@ public class OptionsTests : TestBase
         Assert.Equal("Shoot: K | L | Right Trigger | Button West", shoot.labelText.text);
     }
 
-    // ---- J61 delete save ----
+    // ---- delete save ----
 
     [Fact]
     public void DeleteSaveRemovesSaveFilesAndResetsSaveManager()

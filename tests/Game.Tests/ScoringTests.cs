@@ -2,7 +2,7 @@ using Steamworks.Data;
 using TMPro;
 using UnityEngine.SceneManagement;
 
-/// <summary>Heading J: the run tally, the speedrun timer, the level-complete scoreboard and the tutorial end.</summary>
+/// <summary>The run tally, the speedrun timer, the level-complete scoreboard and the tutorial end.</summary>
 public class ScoringTests : TestBase
 {
     static TMP_Text Text(string name) => new GameObject(name, typeof(RectTransform)).AddComponent<TextMeshProUGUI>();

@@ -3,7 +3,7 @@ using System.Linq;
 using Unity.Cinemachine;
 using static WeaponTests;
 
-/// <summary>Heading C: the specials (knife, scissors, shield, turret), weapon switching, pickups and the remove trigger.</summary>
+/// <summary>The specials (knife, scissors, shield, turret), weapon switching, pickups and the remove trigger.</summary>
 public class SpecialTests : TestBase
 {
     static GameObject KnifePrefab() => Engine.Prefab("Knife", go =>

@@ -3,7 +3,7 @@ using Steamworks.Data;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 
-/// <summary>Headings A and B: the title start, scene flow, managers, Steam, the player, its input and pause.</summary>
+/// <summary>The title start, scene flow, managers, Steam, the player, its input and pause.</summary>
 public class StartAndPlayerTests : TestBase
 {
     internal static PlayerController Arena()
@@ -23,7 +23,7 @@ public class StartAndPlayerTests : TestBase
         return start;
     }
 
-    // ---- A. start and title screen ----
+    // ---- start and title screen ----
 
     [Fact]
     public void ExitQuitsOnlyOnceTheTitleAllowsAStart()
@@ -362,7 +362,7 @@ public class StartAndPlayerTests : TestBase
         Assert.False(Object.FindAnyObjectByType<PauseMenuController>().pausedByOverlay);
     }
 
-    // ---- B. the player and pause ----
+    // ---- the player and pause ----
 
     [Fact]
     public void PlayerWalksTowardItsInputAndStops()

@@ -2,7 +2,7 @@ using TMPro;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-/// <summary>Heading A, the time-attack menu: level select with its leaderboard, auto-scroll, exit.</summary>
+/// <summary>The time-attack menu: level select with its leaderboard, auto-scroll, exit.</summary>
 public class TimeAttackMenuTests : TestBase
 {
     static GameObject Ui(string name, Transform parent, float x = 0f) => InventoryShopSaveTests.Ui(name, parent, x);

@@ -4,7 +4,7 @@ using Unity.Cinemachine;
 using Object = UnityEngine.Object;
 using TrainState = TrainController.state;
 
-/// <summary>Heading H: the train boss, its hands, rumble, secret and outro; the trash boss and its parts.</summary>
+/// <summary>The train boss, its hands, rumble, secret and outro; the trash boss and its parts.</summary>
 public partial class LateBossTests
 {
     static GameObject TrainBullet(string name) => Engine.Prefab(name, b =>

@@ -7,7 +7,7 @@ using SweeperState = SweeperController.state;
 using TunaState = TunaController.state;
 using ActorState = SweeperCutsceneController.state;
 
-/// <summary>Heading H: Tuna, its cutscene and the handoff; the sweeper boss, its hands, popups and cutscene actor.</summary>
+/// <summary>Tuna, its cutscene and the handoff; the sweeper boss, its hands, popups and cutscene actor.</summary>
 public partial class LateBossTests
 {
     // The Tuna prefab: body, sprite child with its animator and dust, after images and the two guns it wields.

@@ -5,7 +5,7 @@ using UnityEngine.Rendering.Universal;
 using Object = UnityEngine.Object;
 using UState = UnrenderedController.state;
 
-/// <summary>Heading H: the Unrendered boss, its arrows, shield, vines, wegas, seeds and shreaks, its end and the secret code.</summary>
+/// <summary>The Unrendered boss, its arrows, shield, vines, wegas, seeds and shreaks, its end and the secret code.</summary>
 public partial class LateBossTests
 {
     static readonly Color SceneLight = new Color(0.4f, 0.4f, 0.5f, 1f);

@@ -2,7 +2,7 @@ using System.Linq;
 using Unity.Cinemachine;
 using UnityEngine.Events;
 
-/// <summary>Heading C: guns, bullets, casings, bomb, explosion, hook, minigun, shotgun, RPG, sword.</summary>
+/// <summary>Guns, bullets, casings, bomb, explosion, hook, minigun, shotgun, RPG, sword.</summary>
 public class WeaponTests : TestBase
 {
     internal const string Fire = "<Keyboard>/j";
@@ -260,7 +260,7 @@ public class WeaponTests : TestBase
             Arena();
             enemy = Enemy(new Vector3(5f, 3f), 100f);
             var endless = Scenes.Object("Endless", Vector3.zero).AddComponent<EndlessWaveController>();
-            endless.enabled = false; // its waves belong to the endless heading; guns and bullets only read its upgrades
+            endless.enabled = false; // its waves belong to the endless tests; guns and bullets only read its upgrades
             endless.gunCooldownReduction = 0.4f;
             endless.gunBulletCountIncrease = 1;
             endless.bulletDamageIncrease = 1f;
