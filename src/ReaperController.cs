@@ -439,7 +439,7 @@ public class ReaperController : EnemyController {
                 swing.GetComponentInChildren<Rigidbody2D>().angularVelocity = 2000;
                 // Body and weapon fly apart in opposite horizontal directions, 15 sideways and 10
                 // up.
-                int launchVal = UnityEngine.Random.Range(0, 2);
+                int launchVal = Random.Range(0, 2);
                 if (launchVal == 0) {
                     rb.linearVelocity = new Vector2(15, 10);
                     swing.GetComponentInChildren<Rigidbody2D>().linearVelocity = new Vector2(-15, 10);

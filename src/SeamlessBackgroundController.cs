@@ -58,7 +58,7 @@ public class SeamlessBackgroundController : MonoBehaviour
         cam = Camera.main;
 
         // find any camera in the scene
-        cam = Object.FindFirstObjectByType<Camera>();
+        cam = FindFirstObjectByType<Camera>();
 
         // With startWhenVisible off, scrolling starts on the first frame.
         running = !startWhenVisible;

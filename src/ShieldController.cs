@@ -280,7 +280,7 @@ public class ShieldController : MonoBehaviour {
         impulse?.GenerateImpulse(2);
         wow.PlaySound(0.8f);
 
-        Object.Instantiate(whiteScreen, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+        Instantiate(whiteScreen, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
         // hasHitCheck is set before ScaleImpact, so any later trigger, bullet deflection or
         // ricochet on this shield becomes a no-op.
         hasHitCheck = true;
@@ -409,7 +409,7 @@ public class ShieldController : MonoBehaviour {
         impulse?.GenerateImpulse(2);
         wow.PlaySound(0.8f);
 
-        Object.Instantiate(whiteScreen, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+        Instantiate(whiteScreen, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
         hasHitCheck = true;
         ScaleImpact();
         GameController gc = FindFirstObjectByType<GameController>();
