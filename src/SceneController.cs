@@ -331,15 +331,15 @@ public class SceneController : MonoBehaviour
 
             // Excludes the player's own layer so the ray cannot hit the player's collider.
             int raycastMask = ~(1 << playerLayer);
-            float safetyStart = 0f;
+            float safetyElapsed = 0f;
             // Wait time is counted in fixed steps, not real time, and is capped at 6 seconds
             // whatever the inspector value.
             float maxWait = Mathf.Min(maxSafetyWaitSeconds, 6f); // hard cap at 6s
 
-            while (safetyStart < maxWait)
+            while (safetyElapsed < maxWait)
             {
                 yield return new WaitForFixedUpdate(); // wait for at least one physics step
-                safetyStart += Time.fixedDeltaTime;
+                safetyElapsed += Time.fixedDeltaTime;
 
                 // Re-validate references every iteration; stop the wait loop early if they are gone.
                 if (player == null || prb == null)
@@ -354,8 +354,8 @@ public class SceneController : MonoBehaviour
             }
 
             // Reached only when no ground was hit within maxWait; an early break leaves
-            // safetyStart below maxWait.
-            if (safetyStart >= maxWait)
+            // safetyElapsed below maxWait.
+            if (safetyElapsed >= maxWait)
             {
                 Debug.LogWarning($"[SceneController] Ground raycast timed out for '{SceneManager.GetActiveScene().name}'. Proceeding anyway.");
             }

@@ -258,10 +258,10 @@ public class SeamlessBackgroundController : MonoBehaviour
                     // moving it by the bounds difference so the pivot location does not matter.
                     float targetLeft = rightmostSegmentRightEdge + layer.gap;
                     float segmentCurrentLeft = b.center.x - b.extents.x;
-                    float newX = targetLeft - segmentCurrentLeft;
+                    float shiftX = targetLeft - segmentCurrentLeft;
 
                     // apply new position (keep y and z)
-                    seg.position = new Vector3(seg.position.x + newX, seg.position.y, seg.position.z);
+                    seg.position = new Vector3(seg.position.x + shiftX, seg.position.y, seg.position.z);
 
                     // rotate list so it remains ordered left->right
                     layer.segments.RemoveAt(leftIndex);
@@ -340,10 +340,10 @@ public class SeamlessBackgroundController : MonoBehaviour
                     // edge.
                     float targetRight = leftmostSegmentLeftEdge - layer.gap;
                     float segmentCurrentRight = b.center.x + b.extents.x;
-                    float newX = targetRight - segmentCurrentRight;
+                    float shiftX = targetRight - segmentCurrentRight;
 
                     // apply new world-space position (keep y and z)
-                    seg.position = new Vector3(seg.position.x + newX, seg.position.y, seg.position.z);
+                    seg.position = new Vector3(seg.position.x + shiftX, seg.position.y, seg.position.z);
 
                     // rotate list so it remains ordered left->right
                     layer.segments.RemoveAt(rightIndex);
