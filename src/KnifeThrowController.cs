@@ -447,12 +447,12 @@ public class KnifeThrowController : MonoBehaviour
         impulse.GenerateImpulseWithForce(2f);
         hit.PlaySoundPitch(0.3f, 0.7f);
 
-        // Despite its name this is the world position; the blood spawns offset by the new sprite's
-        // pivot converted to world units.
-        Vector3 localPos = this.transform.position;
+        // The blood spawns offset from the knife's world position by the new sprite's pivot
+        // converted to world units.
+        Vector3 knifePos = this.transform.position;
         SpriteRenderer sr = this.GetComponent<SpriteRenderer>();
         Vector2 pivotOffset = sr.sprite.pivot / sr.sprite.pixelsPerUnit;
-        Vector3 newWorldPos = localPos + (Vector3)pivotOffset;
+        Vector3 newWorldPos = knifePos + (Vector3)pivotOffset;
         // Throws if no object named TemporaryObjects exists in the scene.
         Instantiate(blood, newWorldPos, transform.rotation, GameObject.Find("TemporaryObjects").transform);
         FindFirstObjectByType<GameController>().Rumble(0.07f, 0.1f, 0.05f);

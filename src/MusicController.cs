@@ -118,18 +118,17 @@ public class MusicController : MonoBehaviour
 
     private IEnumerator FadeVolumeRoutine(float duration)
     {
-        // Despite the name, each half takes a tenth of duration, e.g. 2 s gives a 0.2 s fade out
-        // and a 0.2 s fade in.
-        float halfDuration = duration * 0.1f;
+        // Each half takes a tenth of duration, e.g. 2 s gives a 0.2 s fade out and a 0.2 s fade in.
+        float fadeDuration = duration * 0.1f;
 
         // Fade out
         float timer = 0f;
         float startVolume = sound.volume;
-        while(timer < halfDuration)
+        while(timer < fadeDuration)
         {
             // Uses scaled deltaTime, so the fade stalls while Time.timeScale is zero.
             timer += Time.deltaTime;
-            sound.volume = Mathf.Lerp(startVolume, 0f, timer / halfDuration);
+            sound.volume = Mathf.Lerp(startVolume, 0f, timer / fadeDuration);
             yield return null;
         }
         sound.volume = 0f;
@@ -142,10 +141,10 @@ public class MusicController : MonoBehaviour
 
         // Fade in
         timer = 0f;
-        while(timer < halfDuration)
+        while(timer < fadeDuration)
         {
             timer += Time.deltaTime;
-            sound.volume = Mathf.Lerp(0f, originalVolume, timer / halfDuration);
+            sound.volume = Mathf.Lerp(0f, originalVolume, timer / fadeDuration);
             yield return null;
         }
         sound.volume = originalVolume;

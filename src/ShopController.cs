@@ -150,7 +150,6 @@ public class ShopController : MonoBehaviour
     /// </summary>
     public void CloseShop()
     {
-        PlayerInputController.ShopMapActions shopMap = player.input.ShopMap;
         PlayerInputController pIC = player.input;
 
         // Deactivate menu
