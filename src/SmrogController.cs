@@ -593,10 +593,10 @@ public class SmrogController : BossController
             if (jitterIncrease > 1.5f)
             {
                 //Find Temporary Parent
-                GameObject par2 = GameObject.Find("TemporaryObjects");
+                GameObject par = GameObject.Find("TemporaryObjects");
 
                 //Instantiate Dead Smrog
-                Instantiate(smrogDead, transform.position, Quaternion.identity, par2.transform);
+                Instantiate(smrogDead, transform.position, Quaternion.identity, par.transform);
 
                 //Rumble
                 game.Rumble(1.5f, 2, 0.08f);

@@ -83,10 +83,10 @@ public class TrainController : BossController
         // First attack comes 5.5 s after spawn.
         idleCooldownCount = 5.5f;
 
-        GameObject thunderScreen = Instantiate(thunderScreen2, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
-        SpriteRenderer sprite = thunderScreen.GetComponent<SpriteRenderer>();
-        thunderScreen.GetComponent<FadeOutController>().fadeValue = 5f;
-        sprite.color = new Color(sprite.color.r, sprite.color.g, sprite.color.b, 1f);
+        GameObject openingFlash = Instantiate(thunderScreen2, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+        SpriteRenderer flashSprite = openingFlash.GetComponent<SpriteRenderer>();
+        openingFlash.GetComponent<FadeOutController>().fadeValue = 5f;
+        flashSprite.color = new Color(flashSprite.color.r, flashSprite.color.g, flashSprite.color.b, 1f);
     }
 
     void StateTransitions()

@@ -52,8 +52,8 @@ public class TrashTorsoController : TrashBossSegmentController
         lungeCooldownCount = lungeCooldown / 3;
         if (playerTransform == null)
         {
-            GameObject player = GameObject.FindGameObjectWithTag("Player");
-            if (player != null) playerTransform = player.transform;
+            GameObject playerObject = GameObject.FindGameObjectWithTag("Player");
+            if (playerObject != null) playerTransform = playerObject.transform;
         }
     }
 
