@@ -470,7 +470,7 @@ public class SmrogController : BossController
                         renderer.flipX = true;
 
                         //Instantiate Muzzle
-                        GameObject light = Instantiate(muzzleLight, muzzleLightPos.transform.position, muzzleLightPos.transform.rotation, par.transform);
+                        Instantiate(muzzleLight, muzzleLightPos.transform.position, muzzleLightPos.transform.rotation, par.transform);
 
                         //Instantiate Scrap
                         GameObject cases = Instantiate(bulletCase, transform.position, Quaternion.identity, par.transform);

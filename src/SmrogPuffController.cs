@@ -143,7 +143,7 @@ public class SmrogPuffController : MonoBehaviour
         {
             if (neighbor != null && neighbor.gameObject != this.gameObject)
             {
-                Vector2 diff = (Vector2)(transform.position - neighbor.transform.position);
+                Vector2 diff = transform.position - neighbor.transform.position;
                 float distance = diff.magnitude;
                 // Nearer neighbours push harder; distance is floored at 0.1 to avoid dividing by
                 // near zero.

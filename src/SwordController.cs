@@ -75,7 +75,7 @@ public class SwordController : GunController {
             GameObject bloodParInstance = Instantiate(bloodPar, target.transform.position, transform.rotation, TemporaryObjects.transform);
             bloodParInstance.transform.localScale = new Vector3(1, 1, 1) * 2.5f;
 
-            GameObject bloodScreenInstance = Instantiate(bloodScreen, target.transform.position, transform.rotation, TemporaryObjects.transform);
+            Instantiate(bloodScreen, target.transform.position, transform.rotation, TemporaryObjects.transform);
 
             GameObject swoonObj = Instantiate(swoon, target.transform.position, transform.rotation, TemporaryObjects.transform);
             Vector3 swoonScale = new Vector3(3.5f, 1.5f, 1f);

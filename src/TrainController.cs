@@ -108,7 +108,7 @@ public class TrainController : BossController
 
                     if (currentState == state.ghosts)
                     {
-                        GameObject ExplodeVisual = Instantiate(thunderScreen, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+                        Instantiate(thunderScreen, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
                         ghosts.SetActive(true);
                         ghosts.GetComponent<Animator>().Play("ghostMove", 0, 0f);
                         ghostsCooldownCount = ghostsCooldown;
@@ -121,8 +121,8 @@ public class TrainController : BossController
 
                     if (currentState == state.spawn)
                     {
-                        GameObject ExplodeVisual = Instantiate(thunderScreen2, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
-                        GameObject pump = Instantiate(pumpwingAdd, new Vector3(transform.position.x + 10, transform.position.y), Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+                        Instantiate(thunderScreen2, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+                        Instantiate(pumpwingAdd, new Vector3(transform.position.x + 10, transform.position.y), Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
                         spawnCooldownCount = spawnCooldown;
                     }
 
