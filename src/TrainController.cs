@@ -265,7 +265,7 @@ public class TrainController : BossController
 
         for (int i = 1; i < totalAttacks; i++)
         {
-            if (i != 5 && i != (int)lastAttack) // avoid dying and last attack
+            if (i != (int)state.die && i != (int)lastAttack) // avoid dying and last attack
             {
                 weights[i] = Mathf.Max(1f, 10f - attackCounts[i] * 4f);
                 totalWeight += weights[i];
@@ -292,7 +292,7 @@ public class TrainController : BossController
         // fallback if maybe all last attacks
         for (int i = 1; i < totalAttacks; i++)
         {
-            if (i != (int)lastAttack && i != 5)
+            if (i != (int)lastAttack && i != (int)state.die)
             {
                 attackCounts[i]++;
                 return (state)i;
