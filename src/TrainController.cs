@@ -83,10 +83,10 @@ public class TrainController : BossController
         // First attack comes 5.5 s after spawn.
         idleCooldownCount = 5.5f;
 
-        GameObject thunderScreen = Instantiate(thunderScreen2, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
-        SpriteRenderer sprite = thunderScreen.GetComponent<SpriteRenderer>();
-        thunderScreen.GetComponent<FadeOutController>().fadeValue = 5f;
-        sprite.color = new Color(sprite.color.r, sprite.color.g, sprite.color.b, 1f);
+        GameObject openingFlash = Instantiate(thunderScreen2, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+        SpriteRenderer flashSprite = openingFlash.GetComponent<SpriteRenderer>();
+        openingFlash.GetComponent<FadeOutController>().fadeValue = 5f;
+        flashSprite.color = new Color(flashSprite.color.r, flashSprite.color.g, flashSprite.color.b, 1f);
     }
 
     void StateTransitions()
@@ -108,7 +108,7 @@ public class TrainController : BossController
 
                     if (currentState == state.ghosts)
                     {
-                        GameObject ExplodeVisual = Instantiate(thunderScreen, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+                        Instantiate(thunderScreen, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
                         ghosts.SetActive(true);
                         ghosts.GetComponent<Animator>().Play("ghostMove", 0, 0f);
                         ghostsCooldownCount = ghostsCooldown;
@@ -121,8 +121,8 @@ public class TrainController : BossController
 
                     if (currentState == state.spawn)
                     {
-                        GameObject ExplodeVisual = Instantiate(thunderScreen2, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
-                        GameObject pump = Instantiate(pumpwingAdd, new Vector3(transform.position.x + 10, transform.position.y), Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+                        Instantiate(thunderScreen2, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
+                        Instantiate(pumpwingAdd, new Vector3(transform.position.x + 10, transform.position.y), Quaternion.identity, GameObject.Find("TemporaryObjects").transform);
                         spawnCooldownCount = spawnCooldown;
                     }
 
@@ -265,7 +265,7 @@ public class TrainController : BossController
 
         for (int i = 1; i < totalAttacks; i++)
         {
-            if (i != 5 && i != (int)lastAttack) // avoid dying and last attack
+            if (i != (int)state.die && i != (int)lastAttack) // avoid dying and last attack
             {
                 weights[i] = Mathf.Max(1f, 10f - attackCounts[i] * 4f);
                 totalWeight += weights[i];
@@ -292,7 +292,7 @@ public class TrainController : BossController
         // fallback if maybe all last attacks
         for (int i = 1; i < totalAttacks; i++)
         {
-            if (i != (int)lastAttack && i != 5)
+            if (i != (int)lastAttack && i != (int)state.die)
             {
                 attackCounts[i]++;
                 return (state)i;
