@@ -161,8 +161,7 @@ public class SmrogBulletController : MonoBehaviour
 
     void Hitbox()
     {
-        // Overlap uses the collider's unscaled size, not its bounds size, so scaling the bullet
-        // does not grow this hitbox.
+        // Overlap uses the collider's bounds size, so scaling the bullet grows this hitbox.
         hitboxDetect = Physics2D.OverlapBox(collider.bounds.center, collider.bounds.size, 0f, LayerMask.GetMask("Player"));
 
         // Damage is only dealt while still in flight; a ricocheting shell touching the player does

@@ -252,8 +252,8 @@ public class TrainController : BossController
     }
 
     /// <summary>
-    /// Weighted pick that favours unused attacks. Index 0 (idle) is skipped by starting at 1, and 5
-    /// must stay die. Weight = max(1, 10 - 4*count): 10, 6, 2, then 1. Example: last was shotgun,
+    /// Weighted pick that favours unused attacks. Index 0 (idle) is skipped by starting at 1, and die is
+    /// never picked. Weight = max(1, 10 - 4*count): 10, 6, 2, then 1. Example: last was shotgun,
     /// ghosts used once, spawn never, bigshot twice, giving 6+10+2 = 18.
     /// </summary>
     state PickAttack()
