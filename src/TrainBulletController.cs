@@ -1,6 +1,5 @@
 using Unity.Cinemachine;
 using UnityEngine;
-using UnityEngine.SocialPlatforms.Impl;
 
 public class TrainBulletController : BulletController
 {
