@@ -10,38 +10,38 @@ public class BubbleController : MonoBehaviour
 {
 	private void Start()
 	{
-		this.Init();
+		Init();
 	}
 
 	private void Update()
 	{
-		this.Follow();
-		this.MoveBubble();
-		this.ChangeScale();
+		Follow();
+		MoveBubble();
+		ChangeScale();
 	}
 
 	private void Init()
 	{
-		this.player = UnityEngine.Object.FindFirstObjectByType<PlayerController>().transform;
-		this.originalScale = base.transform.localScale;
-		this.startPos = base.transform.position;
-		this.move.sound.enabled = false;
-		this.isBouncing = false;
-		this.ceilingBounce = false;
-		this.originalGravity = this.rb.gravityScale;
-		this.rb.bodyType = RigidbodyType2D.Kinematic;
+		player = FindFirstObjectByType<PlayerController>().transform;
+		originalScale = transform.localScale;
+		startPos = transform.position;
+		move.sound.enabled = false;
+		isBouncing = false;
+		ceilingBounce = false;
+		originalGravity = rb.gravityScale;
+		rb.bodyType = RigidbodyType2D.Kinematic;
 	}
 
 	private void OnCollisionEnter2D(Collision2D collision)
 	{
 		if (collision.gameObject.layer == LayerMask.NameToLayer("Ground"))
 		{
-			this.groundCheck = true;
+			groundCheck = true;
 			// A contact normal pointing down means the bubble hit a ceiling, which starts a bounce
 			// on the next update.
 			if (collision.contacts[0].normal.y < -0.5f)
 			{
-				this.ceilingBounce = true;
+				ceilingBounce = true;
 			}
 		}
 	}
@@ -50,7 +50,7 @@ public class BubbleController : MonoBehaviour
 	{
 		if (collision.gameObject.layer == LayerMask.NameToLayer("Ground"))
 		{
-			this.groundCheck = false;
+			groundCheck = false;
 		}
 	}
 
@@ -60,227 +60,224 @@ public class BubbleController : MonoBehaviour
 		{
 			// Stops the player from re-entering the bubble they just left, since the pop moves
 			// them only 0.2 units up and their collider may still overlap.
-			if (Time.time - this.lastPopTime < this.reenterCooldown)
+			if (Time.time - lastPopTime < reenterCooldown)
 			{
 				return;
 			}
-			if (!this.onBubble)
+			if (!onBubble)
 			{
 				// Only one bubble carries the player at a time; any other bubble in use is popped
 				// first.
-				foreach (BubbleController bubbleController in UnityEngine.Object.FindObjectsByType<BubbleController>(FindObjectsSortMode.None))
+				foreach (BubbleController bubbleController in FindObjectsByType<BubbleController>(FindObjectsSortMode.None))
 				{
 					if (bubbleController != this && bubbleController.onBubble)
 					{
 						bubbleController.PopBubble();
 					}
 				}
-				this.start.PlaySound(0.1f, true);
-				if (!this.isPumping)
+				start.PlaySound(0.1f, true);
+				if (!isPumping)
 				{
-					base.StartCoroutine(this.PumpAnimation());
+					StartCoroutine(PumpAnimation());
 				}
-				this.onBubble = true;
-				this.rb.bodyType = RigidbodyType2D.Dynamic;
-				this.rb.linearVelocity = Vector2.zero;
-				this.rb.gravityScale = this.originalGravity;
+				onBubble = true;
+				rb.bodyType = RigidbodyType2D.Dynamic;
+				rb.linearVelocity = Vector2.zero;
+				rb.gravityScale = originalGravity;
 				// The bubble turns solid and shrinks to half size while ridden. PopBubble doubles
 				// it back, so the two steps must stay paired or the size will drift.
-				this.collider.isTrigger = false;
-				this.collider.size = new Vector2(this.collider.size.x / 2f, this.collider.size.y / 2f);
+				collider.isTrigger = false;
+				collider.size = new Vector2(collider.size.x / 2f, collider.size.y / 2f);
 				// Excluding the Player layer keeps the solid bubble from pushing against the
 				// player it carries.
-				this.collider.excludeLayers = LayerMask.GetMask(new string[] { "Player" });
+				collider.excludeLayers = LayerMask.GetMask("Player");
 			}
 		}
 	}
 
 	private void Follow()
 	{
-		if (this.onBubble && this.player != null)
+		if (onBubble && player != null)
 		{
-			this.player.position = Vector3.Lerp(this.player.position, base.transform.position, Time.deltaTime * 20f);
+			player.position = Vector3.Lerp(player.position, transform.position, Time.deltaTime * 20f);
 			// The player's velocity is cleared every frame and their state forced to djump, so the
 			// bubble alone moves them.
-			this.player.GetComponent<Rigidbody2D>().linearVelocity = Vector2.zero;
-			this.player.GetComponent<PlayerController>().currentState = PlayerController.state.djump;
+			player.GetComponent<Rigidbody2D>().linearVelocity = Vector2.zero;
+			player.GetComponent<PlayerController>().currentState = PlayerController.state.djump;
 		}
 	}
 
 	private void MoveBubble()
 	{
-		if (!this.onBubble)
+		if (!onBubble)
 		{
 			return;
 		}
-		this.move.sound.enabled = true;
-		if (this.player == null)
+		move.sound.enabled = true;
+		if (player == null)
 		{
 			return;
 		}
 		// The timer runs at double speed, so the ride lasts bubbleDuration / 2 seconds. For
 		// example, a bubbleDuration of 4 pops after 2 seconds.
-		this.bubbleTimer += Time.deltaTime * 2f;
-		if (this.bubbleTimer >= this.bubbleDuration)
+		bubbleTimer += Time.deltaTime * 2f;
+		if (bubbleTimer >= bubbleDuration)
 		{
-			this.PopBubble();
+			PopBubble();
 			return;
 		}
-		PlayerController component = this.player.GetComponent<PlayerController>();
+		PlayerController playerController = player.GetComponent<PlayerController>();
 		// This steers toward the player's walk speed at a third of their acceleration, so input
 		// sets the bubble's horizontal drift.
-		float num = (component.moveX * component.walkSpeed - this.rb.linearVelocity.x) * component.accelRate / 3f;
-		this.rb.AddForceX(num, ForceMode2D.Force);
-		if (!this.isBouncing)
+		float driftForce = (playerController.moveX * playerController.walkSpeed - rb.linearVelocity.x) * playerController.accelRate / 3f;
+		rb.AddForceX(driftForce, ForceMode2D.Force);
+		if (!isBouncing)
 		{
 			// Vertical speed is held constant except during a bounce, when Bounce sets it.
-			this.rb.linearVelocityY = this.bubbleSpeed;
+			rb.linearVelocityY = bubbleSpeed;
 		}
-		if (this.ceilingBounce && !this.isBouncing)
+		if (ceilingBounce && !isBouncing)
 		{
-			base.StartCoroutine(this.Bounce());
+			StartCoroutine(Bounce());
 		}
 	}
 
 	private void PopBubble()
 	{
-		this.lastPopTime = Time.time;
-		this.move.sound.enabled = false;
-		this.pop.PlaySound(0.1f, true);
-		UnityEngine.Object.Instantiate<GameObject>(this.popParticle, base.transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform).transform.localScale = base.transform.localScale * 3f;
+		lastPopTime = Time.time;
+		move.sound.enabled = false;
+		pop.PlaySound(0.1f, true);
+		Instantiate(popParticle, transform.position, Quaternion.identity, GameObject.Find("TemporaryObjects").transform).transform.localScale = transform.localScale * 3f;
 		// This also ends a running pump or bounce. Their flags are cleared by hand below, because
 		// stopped coroutines never reach their own reset lines.
-		base.StopAllCoroutines();
-		this.rb.linearVelocity = Vector2.zero;
-		this.rb.angularVelocity = 0f;
-		this.rb.gravityScale = this.originalGravity;
-		this.isBouncing = false;
-		this.ceilingBounce = false;
-		this.isPumping = false;
-		if (this.player != null)
+		StopAllCoroutines();
+		rb.linearVelocity = Vector2.zero;
+		rb.angularVelocity = 0f;
+		rb.gravityScale = originalGravity;
+		isBouncing = false;
+		ceilingBounce = false;
+		isPumping = false;
+		if (player != null)
 		{
-			this.player.GetComponent<Rigidbody2D>().linearVelocityY = 20f;
-			this.player.position += Vector3.up * 0.2f;
+			player.GetComponent<Rigidbody2D>().linearVelocityY = 20f;
+			player.position += Vector3.up * 0.2f;
 		}
-		this.rb.bodyType = RigidbodyType2D.Kinematic;
+		rb.bodyType = RigidbodyType2D.Kinematic;
 		// MovePosition is called after the body becomes kinematic, so the bubble moves straight
 		// back to startPos.
-		this.rb.MovePosition(this.startPos);
-		base.transform.localScale = this.originalScale;
-		this.onBubble = false;
-		this.collider.isTrigger = true;
-		this.collider.size = new Vector2(this.collider.size.x * 2f, this.collider.size.y * 2f);
-		this.collider.excludeLayers = LayerMask.GetMask(Array.Empty<string>());
-		this.bubbleTimer = 0f;
+		rb.MovePosition(startPos);
+		transform.localScale = originalScale;
+		onBubble = false;
+		collider.isTrigger = true;
+		collider.size = new Vector2(collider.size.x * 2f, collider.size.y * 2f);
+		collider.excludeLayers = LayerMask.GetMask();
+		bubbleTimer = 0f;
 	}
 
 	private void ChangeScale()
 	{
-		if (this.isPumping || this.isBouncing)
+		if (isPumping || isBouncing)
 		{
 			return;
 		}
-		float num = 3f;
-		float num2 = 0.08f;
+		float wobbleSpeed = 3f;
+		float wobbleAmount = 0.08f;
 		// Sine on x and cosine on y give a ±8% wobble at 3 rad/s, with one axis stretching while
 		// the other squashes.
-		float num3 = 1f + Mathf.Sin(Time.time * num) * num2;
-		float num4 = 1f + Mathf.Cos(Time.time * num) * num2;
-		Vector3 vector = new Vector3(num3, num4, 1f);
-		base.transform.localScale = Vector3.Lerp(base.transform.localScale, vector, Time.deltaTime * 15f);
+		float scaleX = 1f + Mathf.Sin(Time.time * wobbleSpeed) * wobbleAmount;
+		float scaleY = 1f + Mathf.Cos(Time.time * wobbleSpeed) * wobbleAmount;
+		Vector3 targetScale = new Vector3(scaleX, scaleY, 1f);
+		transform.localScale = Vector3.Lerp(transform.localScale, targetScale, Time.deltaTime * 15f);
 	}
 
 	private IEnumerator PumpAnimation()
 	{
-		this.isPumping = true;
-		Vector3 upScale = this.originalScale * 1.5f;
-		Vector3 downScale = this.originalScale * 0.5f;
+		isPumping = true;
+		Vector3 upScale = originalScale * 1.5f;
+		Vector3 downScale = originalScale * 0.5f;
 		float phaseDuration = 0.1f;
 		float t = 0f;
 		while (t < phaseDuration)
 		{
-			base.transform.localScale = Vector3.Lerp(this.originalScale, upScale, t / phaseDuration);
+			transform.localScale = Vector3.Lerp(originalScale, upScale, t / phaseDuration);
 			// Unscaled time lets the pump finish even when timeScale is 0.
 			t += Time.unscaledDeltaTime;
 			yield return null;
 		}
-		base.transform.localScale = upScale;
+		transform.localScale = upScale;
 		t = 0f;
 		while (t < phaseDuration)
 		{
-			base.transform.localScale = Vector3.Lerp(upScale, downScale, t / phaseDuration);
+			transform.localScale = Vector3.Lerp(upScale, downScale, t / phaseDuration);
 			t += Time.unscaledDeltaTime;
 			yield return null;
 		}
-		base.transform.localScale = downScale;
+		transform.localScale = downScale;
 		t = 0f;
 		while (t < phaseDuration)
 		{
-			base.transform.localScale = Vector3.Lerp(downScale, this.originalScale, t / phaseDuration);
+			transform.localScale = Vector3.Lerp(downScale, originalScale, t / phaseDuration);
 			t += Time.unscaledDeltaTime;
 			yield return null;
 		}
-		base.transform.localScale = this.originalScale;
-		this.isPumping = false;
-		yield break;
+		transform.localScale = originalScale;
+		isPumping = false;
 	}
 
 	private IEnumerator Bounce()
 	{
-		this.isBouncing = true;
-		this.ceilingBounce = false;
-		this.rb.linearVelocityY = -this.bubbleSpeed * 10f;
-		this.rb.gravityScale = 1f;
-		base.StartCoroutine(this.BounceSquash());
+		isBouncing = true;
+		ceilingBounce = false;
+		rb.linearVelocityY = -bubbleSpeed * 10f;
+		rb.gravityScale = 1f;
+		StartCoroutine(BounceSquash());
 		float safetyTimer = 0f;
 		// Waits while the bubble stays on Ground, but for at most 0.5 s so a lasting contact can't
 		// leave it bouncing.
-		while (this.groundCheck && safetyTimer < 0.5f)
+		while (groundCheck && safetyTimer < 0.5f)
 		{
 			safetyTimer += Time.fixedDeltaTime;
 			yield return new WaitForFixedUpdate();
 		}
-		this.rb.gravityScale = this.originalGravity;
-		this.isBouncing = false;
-		yield break;
+		rb.gravityScale = originalGravity;
+		isBouncing = false;
 	}
 
 	private IEnumerator BounceSquash()
 	{
-		Vector3 squashScale = new Vector3(this.originalScale.x * 1.2f, this.originalScale.y * 0.7f, this.originalScale.z);
+		Vector3 squashScale = new Vector3(originalScale.x * 1.2f, originalScale.y * 0.7f, originalScale.z);
 		float animDuration = 0.1f;
 		float elapsed = 0f;
 		while (elapsed < animDuration)
 		{
-			base.transform.localScale = Vector3.Lerp(this.originalScale, squashScale, elapsed / animDuration);
+			transform.localScale = Vector3.Lerp(originalScale, squashScale, elapsed / animDuration);
 			elapsed += Time.deltaTime;
 			yield return null;
 		}
-		base.transform.localScale = squashScale;
+		transform.localScale = squashScale;
 		elapsed = 0f;
 		while (elapsed < animDuration)
 		{
-			base.transform.localScale = Vector3.Lerp(squashScale, this.originalScale, elapsed / animDuration);
+			transform.localScale = Vector3.Lerp(squashScale, originalScale, elapsed / animDuration);
 			elapsed += Time.deltaTime;
 			yield return null;
 		}
-		base.transform.localScale = this.originalScale;
-		yield break;
+		transform.localScale = originalScale;
 	}
 
 	private void OnDrawGizmos()
 	{
 		// The arrow shows the rise over one ride: bubbleSpeed times bubbleDuration / 2, matching
 		// the doubled timer.
-		float num = this.bubbleDuration / 2f;
-		float num2 = this.bubbleSpeed * num;
-		Vector3 position = base.transform.position;
-		Vector3 vector = position + Vector3.up * num2;
+		float rideTime = bubbleDuration / 2f;
+		float riseHeight = bubbleSpeed * rideTime;
+		Vector3 position = transform.position;
+		Vector3 arrowTip = position + Vector3.up * riseHeight;
 		Gizmos.color = new Color(0.4f, 0.8f, 1f, 0.9f);
-		Gizmos.DrawLine(position, vector);
-		float num3 = 0.2f;
-		Gizmos.DrawLine(vector, vector + new Vector3(-num3, -num3, 0f));
-		Gizmos.DrawLine(vector, vector + new Vector3(num3, -num3, 0f));
+		Gizmos.DrawLine(position, arrowTip);
+		float headSize = 0.2f;
+		Gizmos.DrawLine(arrowTip, arrowTip + new Vector3(-headSize, -headSize, 0f));
+		Gizmos.DrawLine(arrowTip, arrowTip + new Vector3(headSize, -headSize, 0f));
 		Gizmos.color = new Color(0.4f, 0.8f, 1f, 0.5f);
 		Gizmos.DrawWireSphere(position, 0.1f);
 	}

@@ -10,74 +10,74 @@ public class CraneController : MonoBehaviour
 {
 	private void Start()
 	{
-		this.Init();
+		Init();
 	}
 
 	private void Update()
 	{
-		this.MovePlayer();
-		this.MoveCrane();
+		MovePlayer();
+		MoveCrane();
 	}
 
 	private void Init()
 	{
-		this.move.sound.enabled = false;
-		this.player = UnityEngine.Object.FindFirstObjectByType<PlayerController>().transform;
-		this.cranePos = base.transform.position;
+		move.sound.enabled = false;
+		player = FindFirstObjectByType<PlayerController>().transform;
+		cranePos = transform.position;
 	}
 
 	private void OnTriggerEnter2D(Collider2D collision)
 	{
-		if (collision.CompareTag("Player") && !this.nearCrane)
+		if (collision.CompareTag("Player") && !nearCrane)
 		{
-			this.nearCrane = true;
-			this.grab.PlaySound(0.2f, true);
-			this.impulse.GenerateImpulse(2f);
-			this.player.GetComponent<PlayerController>().currentState = PlayerController.state.fall;
+			nearCrane = true;
+			grab.PlaySound(0.2f, true);
+			impulse.GenerateImpulse(2f);
+			player.GetComponent<PlayerController>().currentState = PlayerController.state.fall;
 			// The crane holds the player in place for 0.8 s before ReleaseCrane sets a target and
 			// travel begins.
-			base.Invoke("ReleaseCrane", 0.8f);
+			Invoke("ReleaseCrane", 0.8f);
 		}
 	}
 
 	private void MovePlayer()
 	{
-		if (this.nearCrane && this.player != null)
+		if (nearCrane && player != null)
 		{
-			this.player.position = Vector3.Lerp(this.player.position, this.hookPos.position, Time.deltaTime * 10f * this.craneSpeed / 4f);
-			this.player.GetComponent<Rigidbody2D>().linearVelocity = Vector2.zero;
+			player.position = Vector3.Lerp(player.position, hookPos.position, Time.deltaTime * 10f * craneSpeed / 4f);
+			player.GetComponent<Rigidbody2D>().linearVelocity = Vector2.zero;
 		}
-		if (this.player == null)
+		if (player == null)
 		{
-			this.move.sound.enabled = false;
+			move.sound.enabled = false;
 			// With no player left, the crane turns off its own Update.
-			base.GetComponent<CraneController>().enabled = false;
+			GetComponent<CraneController>().enabled = false;
 		}
 	}
 
 	private void MoveCrane()
 	{
-		if (this.nearCrane && Vector3.Distance(base.transform.position, this.cranePos) > 0.01f)
+		if (nearCrane && Vector3.Distance(transform.position, cranePos) > 0.01f)
 		{
 			// A speed of zero or less would never arrive, so it is raised to 1.
-			if (this.craneSpeed <= 0.01f)
+			if (craneSpeed <= 0.01f)
 			{
-				this.craneSpeed = 1f;
+				craneSpeed = 1f;
 			}
-			float num = Vector3.Distance(base.transform.position, this.cranePos);
-			float num2 = Mathf.Max(0.0001f, this.craneRange);
+			float remaining = Vector3.Distance(transform.position, cranePos);
+			float range = Mathf.Max(0.0001f, craneRange);
 			// The speed factor rises and falls along the path: 0.2 at each end and 1.2 midway.
 			// Mathf.Max keeps a craneRange of 0 from dividing by zero.
-			float num3 = Mathf.Sin(Mathf.Clamp01(1f - num / num2) * 3.1415927f);
-			float num4 = this.craneSpeed * (0.2f + num3);
-			base.transform.position = Vector3.MoveTowards(base.transform.position, this.cranePos, num4 * Time.deltaTime);
-			this.move.sound.enabled = true;
+			float speedCurve = Mathf.Sin(Mathf.Clamp01(1f - remaining / range) * Mathf.PI);
+			float speed = craneSpeed * (0.2f + speedCurve);
+			transform.position = Vector3.MoveTowards(transform.position, cranePos, speed * Time.deltaTime);
+			move.sound.enabled = true;
 			// The 0.05 release tolerance is wider than the 0.01 movement gate, so the release
 			// still fires as the crane comes to rest.
-			if (Vector3.Distance(base.transform.position, this.cranePos) <= 0.05f)
+			if (Vector3.Distance(transform.position, cranePos) <= 0.05f)
 			{
-				this.ReleasePlayer();
-				this.move.sound.enabled = false;
+				ReleasePlayer();
+				move.sound.enabled = false;
 			}
 		}
 	}
@@ -86,31 +86,31 @@ public class CraneController : MonoBehaviour
 	{
 		// The target is measured from the crane's current position. The cranePos set in Init is at
 		// the crane itself, so it stays still until this runs.
-		this.cranePos = new Vector3(base.transform.position.x + this.craneRange, base.transform.position.y, base.transform.position.z);
+		cranePos = new Vector3(transform.position.x + craneRange, transform.position.y, transform.position.z);
 	}
 
 	private void ReleasePlayer()
 	{
-		this.nearCrane = false;
-		base.GetComponent<Collider2D>().enabled = false;
-		Rigidbody2D component = this.player.GetComponent<Rigidbody2D>();
-		if (component != null)
+		nearCrane = false;
+		GetComponent<Collider2D>().enabled = false;
+		Rigidbody2D playerRb = player.GetComponent<Rigidbody2D>();
+		if (playerRb != null)
 		{
-			component.linearVelocity = new Vector2(component.linearVelocity.x, 0f);
-			component.AddForce(Vector2.down * 2f, ForceMode2D.Impulse);
-			this.impulse.GenerateImpulse(0.5f);
-			this.drop.PlaySound(0.2f, true);
+			playerRb.linearVelocity = new Vector2(playerRb.linearVelocity.x, 0f);
+			playerRb.AddForce(Vector2.down * 2f, ForceMode2D.Impulse);
+			impulse.GenerateImpulse(0.5f);
+			drop.PlaySound(0.2f, true);
 		}
 	}
 
 	private void OnDrawGizmos()
 	{
-		Vector3 position = new Vector3(base.transform.position.x + this.craneRange, base.transform.position.y, base.transform.position.z);
+		Vector3 endPos = new Vector3(transform.position.x + craneRange, transform.position.y, transform.position.z);
 		Gizmos.color = Color.cyan;
-		Gizmos.DrawLine(base.transform.position, position);
-		Gizmos.DrawWireSphere(position, 0.2f);
+		Gizmos.DrawLine(transform.position, endPos);
+		Gizmos.DrawWireSphere(endPos, 0.2f);
 		Gizmos.color = new Color(1f, 1f, 0f, 0.3f);
-		Gizmos.DrawSphere(base.transform.position, 0.5f);
+		Gizmos.DrawSphere(transform.position, 0.5f);
 	}
 
 	[Header("References")]
