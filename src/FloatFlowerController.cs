@@ -9,41 +9,41 @@ public class FloatFlowerController : MonoBehaviour
 {
 	private void Start()
 	{
-		this.Init();
+		Init();
 	}
 
 	private void Update()
 	{
-		this.Follow();
-		this.Flip();
-		this.ChangeGravity();
-		this.Timer();
-		this.BobUpAndDown();
+		Follow();
+		Flip();
+		ChangeGravity();
+		Timer();
+		BobUpAndDown();
 	}
 
 	private void Init()
 	{
-		this.startPos = base.transform.position;
-		this.player = UnityEngine.Object.FindAnyObjectByType<PlayerController>();
+		startPos = transform.position;
+		player = FindAnyObjectByType<PlayerController>();
 	}
 
 	private void OnTriggerEnter2D(Collider2D collision)
 	{
 		if (collision.tag == "Player")
 		{
-			PlayerController playerController = UnityEngine.Object.FindAnyObjectByType<PlayerController>();
+			PlayerController playerController = FindAnyObjectByType<PlayerController>();
 			// The flower can't be picked up while low gravity is already active, so a second
 			// flower never stacks with the first.
-			if (!this.hasFlower && !playerController.lowGravity)
+			if (!hasFlower && !playerController.lowGravity)
 			{
-				this.equip.PlaySound(0.15f, false);
-				this.hasFlower = true;
+				equip.PlaySound(0.15f, false);
+				hasFlower = true;
 				// The flower follows the player who picked it, also one spawned after Init.
-				this.player = playerController;
-				this.flowerTimer = 0f;
-				Vector3 vector = new Vector3(base.transform.position.x - 1f, base.transform.position.y + 1f);
-				GameObject gameObject = GameObject.Find("TemporaryObjects");
-				UnityEngine.Object.Instantiate<GameObject>(this.itemPopup, vector, Quaternion.identity, gameObject.transform);
+				player = playerController;
+				flowerTimer = 0f;
+				Vector3 popupPos = new Vector3(transform.position.x - 1f, transform.position.y + 1f);
+				GameObject temporaryObjects = GameObject.Find("TemporaryObjects");
+				Instantiate(itemPopup, popupPos, Quaternion.identity, temporaryObjects.transform);
 				return;
 			}
 		}
@@ -51,85 +51,84 @@ public class FloatFlowerController : MonoBehaviour
 
 	private void Follow()
 	{
-		if (this.hasFlower && this.player != null)
+		if (hasFlower && player != null)
 		{
-			Vector3 position = this.player.transform.position;
-			Vector2 vector = new Vector2(position.x + this.offsetX, position.y + this.offsetY);
-			Vector3 vector2 = Vector3.Lerp(base.transform.position, vector, Time.deltaTime * this.dampSpeed);
-			base.transform.position = vector2;
+			Vector3 position = player.transform.position;
+			Vector2 targetPos = new Vector2(position.x + offsetX, position.y + offsetY);
+			transform.position = Vector3.Lerp(transform.position, targetPos, Time.deltaTime * dampSpeed);
 		}
 	}
 
 	private void Flip()
 	{
-		if (this.hasFlower && this.player != null)
+		if (hasFlower && player != null)
 		{
-			Vector3 localScale = base.transform.localScale;
-			if (this.player.isFacingRight)
+			Vector3 localScale = transform.localScale;
+			if (player.isFacingRight)
 			{
-				this.offsetX = Mathf.Abs(this.offsetX);
+				offsetX = Mathf.Abs(offsetX);
 				localScale.x = 1f;
 			}
-			else if (!this.player.isFacingRight)
+			else if (!player.isFacingRight)
 			{
-				this.offsetX = -Mathf.Abs(this.offsetX);
+				offsetX = -Mathf.Abs(offsetX);
 				localScale.x = -1f;
 			}
-			base.transform.localScale = localScale;
+			transform.localScale = localScale;
 		}
 	}
 
 	private void ChangeGravity()
 	{
-		if (this.player != null && this.hasFlower)
+		if (player != null && hasFlower)
 		{
 			// lowGravity is set again every frame while the flower is held.
-			this.player.lowGravity = true;
+			player.lowGravity = true;
 		}
 	}
 
 	private void Timer()
 	{
-		if (this.hasFlower)
+		if (hasFlower)
 		{
-			this.flowerTimer += Time.deltaTime;
-			if (this.flowerTimer > 12f && this.flowerTimer < 15f)
+			flowerTimer += Time.deltaTime;
+			if (flowerTimer > 12f && flowerTimer < 15f)
 			{
 				// Between 12 and 15 s the sprite toggles every half second, giving six blinks as a
 				// warning. The sound plays only when the visibility changes.
-				bool flag = Mathf.FloorToInt(this.flowerTimer * 2f) % 2 == 0;
-				if (this.sprite.enabled != flag)
+				bool isVisible = Mathf.FloorToInt(flowerTimer * 2f) % 2 == 0;
+				if (sprite.enabled != isVisible)
 				{
-					this.sprite.enabled = flag;
-					this.blink.PlaySoundOneShot(0.06f, true);
+					sprite.enabled = isVisible;
+					blink.PlaySoundOneShot(0.06f, true);
 				}
 			}
-			if (this.flowerTimer > 15f)
+			if (flowerTimer > 15f)
 			{
-				this.hasFlower = false;
-				this.player.lowGravity = false;
+				hasFlower = false;
+				player.lowGravity = false;
 				// The flower goes back to startPos; BobUpAndDown then takes over again.
-				base.transform.position = this.startPos;
-				this.flowerTimer = 0f;
-				this.sprite.enabled = true;
+				transform.position = startPos;
+				flowerTimer = 0f;
+				sprite.enabled = true;
 			}
 		}
 	}
 
 	private void BobUpAndDown()
 	{
-		if (!this.hasFlower)
+		if (!hasFlower)
 		{
 			// A bob of ±0.5 units with a 2 s period.
-			float num = Mathf.Sin(Time.time * 3.1415927f * 2f * 0.5f) * 0.5f;
-			base.transform.position = this.startPos + new Vector3(0f, num, 0f);
+			float bobOffset = Mathf.Sin(Time.time * Mathf.PI * 2f * 0.5f) * 0.5f;
+			transform.position = startPos + new Vector3(0f, bobOffset, 0f);
 		}
 	}
 
 	private void OnDestroy()
 	{
 		// Clears low gravity even if the flower wasn't held, on the player it last knew, if any.
-		if (this.player != null) this.player.lowGravity = false;
+		if (player != null) player.lowGravity = false;
 	}
 
 	[Header("References")]
