@@ -5,42 +5,42 @@ public class LightsOutController : MonoBehaviour
 {
 	private void Start()
 	{
-		this.Init();
+		Init();
 	}
 
 	private void Update()
 	{
-		this.Follow();
-		this.CheckLightsOut();
+		Follow();
+		CheckLightsOut();
 	}
 
 	private void Init()
 	{
-		PlayerController playerController = UnityEngine.Object.FindFirstObjectByType<PlayerController>();
-		this.player = ((playerController != null) ? playerController.transform : null);
+		PlayerController playerController = FindFirstObjectByType<PlayerController>();
+		player = playerController != null ? playerController.transform : null;
 	}
 
 	private void Follow()
 	{
-		if (this.player == null)
+		if (player == null)
 		{
-			PlayerController playerController = UnityEngine.Object.FindFirstObjectByType<PlayerController>();
-			this.player = ((playerController != null) ? playerController.transform : null);
+			PlayerController playerController = FindFirstObjectByType<PlayerController>();
+			player = playerController != null ? playerController.transform : null;
 		}
-		if (this.player != null)
+		if (player != null)
 		{
-			base.transform.position = this.player.position;
+			transform.position = player.position;
 		}
 	}
 
 	private void CheckLightsOut()
 	{
 		// The sound plays only on the frame lightsOut turns from false to true.
-		if (this.lightsOut && !this.previousLightsOut)
+		if (lightsOut && !previousLightsOut)
 		{
-			this.lightout.PlaySound(0.4f, false);
+			lightout.PlaySound(0.4f, false);
 		}
-		this.previousLightsOut = this.lightsOut;
+		previousLightsOut = lightsOut;
 	}
 
 	[Header("References")]

@@ -5,9 +5,9 @@ public class ObjectAreaController : MonoBehaviour
 {
 	private void Awake()
 	{
-		if (this.area == null)
+		if (area == null)
 		{
-			Debug.LogWarning(base.name + " - Area reference not set.", this);
+			Debug.LogWarning(name + " - Area reference not set.", this);
 		}
 	}
 
@@ -16,10 +16,10 @@ public class ObjectAreaController : MonoBehaviour
 		if (collision.CompareTag("Player"))
 		{
 			// A count is kept so the area stays active until every tagged collider has left.
-			this.playersInside++;
-			if (this.area != null)
+			playersInside++;
+			if (area != null)
 			{
-				this.area.SetActive(true);
+				area.SetActive(true);
 			}
 		}
 	}
@@ -29,10 +29,10 @@ public class ObjectAreaController : MonoBehaviour
 		if (collision.CompareTag("Player"))
 		{
 			// Clamped at 0 in case an exit arrives without a matching enter.
-			this.playersInside = Mathf.Max(0, this.playersInside - 1);
-			if (this.playersInside == 0 && this.area != null)
+			playersInside = Mathf.Max(0, playersInside - 1);
+			if (playersInside == 0 && area != null)
 			{
-				this.area.SetActive(false);
+				area.SetActive(false);
 			}
 		}
 	}

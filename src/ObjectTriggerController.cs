@@ -6,14 +6,14 @@ public class ObjectTriggerController : MonoBehaviour
 	private void OnTriggerEnter2D(Collider2D collision)
 	{
 		// The event fires only on the first player entry.
-		if (this.hasTriggered)
+		if (hasTriggered)
 		{
 			return;
 		}
 		if (collision.CompareTag("Player"))
 		{
-			this.triggerEvent.Invoke();
-			this.hasTriggered = true;
+			triggerEvent.Invoke();
+			hasTriggered = true;
 		}
 	}
 
