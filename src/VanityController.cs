@@ -104,14 +104,14 @@ public class VanityController : MonoBehaviour {
     private void Flip() {
         // Always check if the player is available
         if (player != null) {
-            Vector3 temp = transform.localScale;
+            Vector3 scale = transform.localScale;
 
             // When facing right
             if (player.isFacingRight) {
                 signedBaseOffsetX = offsetX;
                 signedJumpOffsetX = jumpOffsetX;
                 signedJumpRotationOffset = jumpRotationOffset;
-                temp.x = 1f;
+                scale.x = 1f;
             }
 
             // When facing left
@@ -119,11 +119,11 @@ public class VanityController : MonoBehaviour {
                 signedBaseOffsetX = -offsetX;
                 signedJumpOffsetX = -jumpOffsetX;
                 signedJumpRotationOffset = -jumpRotationOffset;
-                temp.x = -1f;
+                scale.x = -1f;
             }
 
-            // Assign the temp variable
-            transform.localScale = temp;
+            // Assign the scale variable
+            transform.localScale = scale;
         }
     }
 

@@ -319,8 +319,8 @@ public class WeaponGiverController : MonoBehaviour
                 idx = Mathf.Clamp(Mathf.Max(0, equipped.Count - 1), 0, Mathf.Max(0, equipped.Count - 1));
             }
 
-            var itemField = wcType.GetField("currentWeaponIndex", BindingFlags.NonPublic | BindingFlags.Instance);
-            itemField.SetValue(weaponControllerAfter, idx);
+            var curIdxField = wcType.GetField("currentWeaponIndex", BindingFlags.NonPublic | BindingFlags.Instance);
+            curIdxField.SetValue(weaponControllerAfter, idx);
 
             var setActiveMethod = wcType.GetMethod("UpdateWeaponActiveStates", BindingFlags.NonPublic | BindingFlags.Instance);
             setActiveMethod?.Invoke(weaponControllerAfter, null);
