@@ -57,7 +57,7 @@ public class ExplosionController : MonoBehaviour
     // Jitters the explosion around its start position
     void Jitter()
     {
-        Vector3 jit = (Vector3)Random.insideUnitSphere * 0.3f;
+        Vector3 jit = Random.insideUnitSphere * 0.3f;
         // Skipped while timeScale is 0, so the explosion stays still during pause.
         if (Time.timeScale != 0)
         {

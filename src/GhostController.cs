@@ -21,10 +21,10 @@ public class GhostController : MonoBehaviour
     {
         startPos = transform.localPosition;
         // Random phase so ghosts do not bob in step.
-        offset = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+        offset = Random.Range(0f, Mathf.PI * 2f);
         // Height range becomes [h-0.5, h+1), and the speed offset follows the same rule.
-        hoverHeight = hoverHeight + UnityEngine.Random.Range(-0.5f, 1f);
-        hoverSpeed = hoverSpeed + UnityEngine.Random.Range(-0.5f, 1f);
+        hoverHeight = hoverHeight + Random.Range(-0.5f, 1f);
+        hoverSpeed = hoverSpeed + Random.Range(-0.5f, 1f);
     }
     void Update()
     {

@@ -79,7 +79,7 @@ public class GunController : MonoBehaviour
         {
             if (cachedGame == null)
             {
-                cachedGame = Object.FindFirstObjectByType<GameController>();
+                cachedGame = FindFirstObjectByType<GameController>();
             }
             return cachedGame;
         }
@@ -110,7 +110,7 @@ public class GunController : MonoBehaviour
     {
         if (!tunaWield)
         {
-            player = Object.FindAnyObjectByType<PlayerController>();
+            player = FindAnyObjectByType<PlayerController>();
             if (player != null)
             {
                 transform.position = player.transform.position + new Vector3(offsetX, offsetY);
@@ -118,14 +118,14 @@ public class GunController : MonoBehaviour
         }
         else
         {
-            tuna = Object.FindAnyObjectByType<TunaController>();
+            tuna = FindAnyObjectByType<TunaController>();
             if (tuna != null)
             {
                 transform.position = tuna.transform.position + new Vector3(offsetX, offsetY);
             }
         }
 
-        EndlessWaveController ewc = Object.FindFirstObjectByType<EndlessWaveController>();
+        EndlessWaveController ewc = FindFirstObjectByType<EndlessWaveController>();
         if (ewc != null)
         {
             if (ewc.gunCooldownReduction > 0f)

@@ -170,7 +170,7 @@ public class HandGunController : GunController
         if (shoot != null) shoot.PlaySoundPitch(0.1f, 0.8f);
 
         impulse.GenerateImpulseWithForce(shakeIntensity * 6f);
-        GameController game = Object.FindFirstObjectByType<GameController>();
+        GameController game = FindFirstObjectByType<GameController>();
         if (game != null) game.Rumble(0.2f, 0.4f, 0.25f);
 
         rotVel += 4000f;

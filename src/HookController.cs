@@ -271,7 +271,7 @@ public class HookController : MonoBehaviour
         {
             // Inside pullStopDistance the player is snapped onto the target and stopped, which
             // ends the pull.
-            player.position = (Vector3)targetEnemy.position;
+            player.position = targetEnemy.position;
             playerRB.linearVelocity = Vector2.zero;
             pullActive = false;
             StartFadeAndDestroy();
@@ -310,7 +310,7 @@ public class HookController : MonoBehaviour
         {
             // The enemy is put exactly stopDist from the player on its approach side, so it ends
             // next to the player and not on top of it.
-            targetEnemy.position = (Vector3)(player.position + Vector3.ClampMagnitude(-toPlayer, stopDist));
+            targetEnemy.position = player.position + Vector3.ClampMagnitude(-toPlayer, stopDist);
             targetRB.linearVelocity = Vector2.zero;
             pullActive = false;
             StartFadeAndDestroy();
