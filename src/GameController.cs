@@ -71,7 +71,7 @@ public class GameController : MonoBehaviour
     {
         if(GameObject.Find("TemporaryObjects") == null)
         {
-            GameObject o = new GameObject("TemporaryObjects");
+            new GameObject("TemporaryObjects");
         }
     }
 

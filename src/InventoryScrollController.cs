@@ -151,7 +151,6 @@ public class InventoryScrollController : MonoBehaviour
     {
         // Use the pivot of rt as its position in root's space
         Vector3 worldPos = rt.position;
-        Vector3 rootWorld = root.position;
         // Result is the pivot of rt in root's local space, unaffected by how far root has
         // scrolled.
         return root.InverseTransformPoint(worldPos);
