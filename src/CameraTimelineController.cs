@@ -168,11 +168,11 @@ public class CameraTimelineController : MonoBehaviour
         {
             // GetComponent with a non-component type throws, so this relies on camera-like target
             // types being components.
-            Component component = namedObject.GetComponent(targetType);
+            Component namedComponent = namedObject.GetComponent(targetType);
 
-            if (component != null)
+            if (namedComponent != null)
             {
-                director.SetGenericBinding(binding.sourceObject, component);
+                director.SetGenericBinding(binding.sourceObject, namedComponent);
                 Debug.Log("Bound " + binding.streamName + " to " + namedObject.name, this);
                 return;
             }
@@ -203,11 +203,11 @@ public class CameraTimelineController : MonoBehaviour
             // Try to find in inactive objects.
             List<GameObject> allObjects = new List<GameObject>();
 
-            foreach (GameObject obj in Resources.FindObjectsOfTypeAll<GameObject>())
+            foreach (GameObject candidate in Resources.FindObjectsOfTypeAll<GameObject>())
             {
-                if (obj.name == objectName && obj.scene.isLoaded)
+                if (candidate.name == objectName && candidate.scene.isLoaded)
                 {
-                    allObjects.Add(obj);
+                    allObjects.Add(candidate);
                 }
             }
 

@@ -151,8 +151,8 @@ public class DockWatcherController : EnemyController
         {
             // The corpse is parented under the object named TemporaryObjects, which must exist in
             // the scene.
-            GameObject gettingBoatLoc = GameObject.Find("TemporaryObjects");
-            Instantiate(dockWatcherDead, transform.position, Quaternion.identity, gettingBoatLoc.transform).GetComponent<AudioSource>().pitch = Random.Range(0.8f,1f);
+            GameObject temporaryObjects = GameObject.Find("TemporaryObjects");
+            Instantiate(dockWatcherDead, transform.position, Quaternion.identity, temporaryObjects.transform).GetComponent<AudioSource>().pitch = Random.Range(0.8f,1f);
             Destroy(gameObject);
         }
     }

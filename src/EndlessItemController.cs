@@ -154,9 +154,9 @@ public class EndlessItemController : MonoBehaviour
     {
         // Searches every Transform, inactive ones included, and returns the first whose name
         // matches, or null.
-        Transform[] obj = FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        Transform[] allTransforms = FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
 
-        foreach (Transform t in obj)
+        foreach (Transform t in allTransforms)
         {
             if (t.name == goName)
             {
@@ -255,15 +255,15 @@ public class EndlessItemController : MonoBehaviour
     /// </summary>
     public void EnableDamocles()
     {
-        DamoclesController[] dama = FindObjectsByType<DamoclesController>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        DamoclesController[] damoclesControllers = FindObjectsByType<DamoclesController>(FindObjectsInactive.Include, FindObjectsSortMode.None);
 
-        if (dama.Length <= 1)
+        if (damoclesControllers.Length <= 1)
         {
             lastSpawnedItem = null;
             return;
         }
 
-        foreach (DamoclesController d in dama)
+        foreach (DamoclesController d in damoclesControllers)
         {
             if (d.gameObject != lastSpawnedItem)
             {

@@ -90,8 +90,8 @@ public class GunController : MonoBehaviour
         {
             if (cachedTempObjectsParent == null)
             {
-                GameObject obj = GameObject.Find("TemporaryObjects");
-                cachedTempObjectsParent = obj != null ? obj.transform : null;
+                GameObject tempObjects = GameObject.Find("TemporaryObjects");
+                cachedTempObjectsParent = tempObjects != null ? tempObjects.transform : null;
             }
             return cachedTempObjectsParent;
         }
