@@ -58,12 +58,12 @@ public class EndlessSettingsController : MonoBehaviour
         if (player == null || player.input == null)
             return;
 
-        PlayerInputController.ShopMapActions inputCheck = player.input.ShopMap;
+        PlayerInputController.ShopMapActions shopInputs = player.input.ShopMap;
         PlayerInputController input                     = player.input;
 
         // Opens only when closed, with iFrameTimeCount below 0.1, the player in range and up
         // pressed this frame.
-        if (!childCanvas.activeSelf && player.iFrameTimeCount < 0.1f && inRange && inputCheck.upCheck.WasPressedThisFrame())
+        if (!childCanvas.activeSelf && player.iFrameTimeCount < 0.1f && inRange && shopInputs.upCheck.WasPressedThisFrame())
         {
             open.PlaySound(0.1f, false);
 
