@@ -287,9 +287,9 @@ public class BulletController : MonoBehaviour
 
             // The horizontal part points opposite to the travel direction and the vertical part is
             // 0 to 15 upward, making the debris bounce back.
-            Vector2 randomUpNormal = new Vector2(Random.Range(-bulletDir.x * 0.8f, -bulletDir.x / 0.8f) * Random.Range(3f, 6f), 5f * Random.Range(0f, 3f));
+            Vector2 debrisVelocity = new Vector2(Random.Range(-bulletDir.x * 0.8f, -bulletDir.x / 0.8f) * Random.Range(3f, 6f), 5f * Random.Range(0f, 3f));
 
-            rb.linearVelocity = randomUpNormal;
+            rb.linearVelocity = debrisVelocity;
             collider.isTrigger = false;
             // On the Particle layer the debris stops counting as a bullet for other layer-based
             // checks.

@@ -120,7 +120,6 @@ public class ClamController : EnemyController
     {
         if (currentState == state.die)
         {
-            GameObject temporaryObjects = GameObject.Find("TemporaryObjects");
             Destroy(this.gameObject);
         }
     }

@@ -46,7 +46,7 @@ public class FlowerController : EnemyController
 
     [Header("Death")]
     private bool applyVelCheck;
-    private bool spawnGhost;
+    private bool ghostSpawned;
 
     protected override void Update()
     {
@@ -260,11 +260,11 @@ public class FlowerController : EnemyController
             rb.freezeRotation = true;
 
             // Separate flag, but it is set on the same first dying frame as applyVelCheck.
-            if (spawnGhost == false)
+            if (ghostSpawned == false)
             {
                 GameObject tempParent = GameObject.Find("TemporaryObjects");
                 Instantiate(flowerDead, transform.position, Quaternion.identity, tempParent.transform);
-                spawnGhost = true;
+                ghostSpawned = true;
             }
             
             if (applyVelCheck == false)

@@ -257,9 +257,6 @@ public class TurretController : MonoBehaviour {
         }
         
         Vector3 pos = new Vector3(turretHead.position.x, turretHead.position.y);
-        // muzzleOffsetX is applied on world X and ignores head rotation, so the unused muzzlePos
-        // would not follow the aim.
-        Vector3 muzzlePos = new Vector3(turretHead.position.x + muzzleOffsetX, turretHead.position.y);
         
         // Shoot multiple bullets if bulletsPerShot > 1
         for (int i = 0; i < bulletsPerShot; i++) {
